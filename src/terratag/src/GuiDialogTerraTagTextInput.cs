@@ -1,0 +1,546 @@
+using System;
+using System.Linq;
+using Cairo;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+
+namespace TerraTag
+{
+    public sealed class GuiDialogTerraTagTextInput : GuiDialogGeneric
+    {
+        private const string DialogComposerKey = "terratagtextinputdialog";
+
+        private double textareaFixedY;
+
+        //Used by the calling code to receive updated text as it is typed
+        public Action<string> OnTextChanged;
+
+        //Called when the dialog is closed by any means other than Save.
+        //Used to clean up temporary preview-only markers.
+        public Action OnCloseCancel;
+
+        //Called when the user clicks Save
+        public Action<string, int,int, TerraTagLabel.NameVisibilityMode> OnSave;
+
+        //Current font size selection
+        public float FontSize;
+
+        //Current line colour selection
+        public int LineColor;
+
+        //Legacy boolean retained for compatibility.
+        public bool HideName;
+        public TerraTagLabel.NameVisibilityMode NameVisibility = TerraTagLabel.NameVisibilityMode.ShowEverywhere;
+        public TerraTagLabel.OutlineThicknessMode OutlineThickness = TerraTagLabel.OutlineThicknessMode.Medium;
+        public bool ShowTitleOnEnter = true;
+
+        protected bool didSave;
+        protected TextAreaConfig signConfig;
+
+        private readonly int[] lineColors;
+
+        private readonly bool showEditTools;
+        private readonly Action onRedrawOutline;
+        private readonly Action onToggleDotted;
+        private readonly Action onToggleFill;
+        private readonly Action<TerraTagLabel.NameVisibilityMode> onNameVisibilityChanged;
+        private readonly Action<TerraTagLabel.OutlineThicknessMode> onOutlineThicknessChanged;
+        private readonly Action<bool> onShowTitleOnEnterChanged;
+        private bool didToolAction;
+
+        public GuiDialogTerraTagTextInput(
+            string DialogTitle,
+            string text,
+            ICoreClientAPI capi,
+            TextAreaConfig signConfig,
+            int[] lineColors,
+            int startLineColor,
+            bool showEditTools = false,
+            Action onRedrawOutline = null,
+            Action onToggleDotted = null,
+            Action onToggleFill = null,
+            Action<TerraTagLabel.NameVisibilityMode> onNameVisibilityChanged = null,
+            TerraTagLabel.NameVisibilityMode startNameVisibility = TerraTagLabel.NameVisibilityMode.ShowEverywhere,
+            TerraTagLabel.OutlineThicknessMode startOutlineThickness = TerraTagLabel.OutlineThicknessMode.Medium,
+            Action<TerraTagLabel.OutlineThicknessMode> onOutlineThicknessChanged = null,
+            bool startShowTitleOnEnter = true,
+            Action<bool> onShowTitleOnEnterChanged = null) : base(DialogTitle, capi)
+        {
+            if (signConfig == null)
+            {
+                signConfig = new TextAreaConfig();
+            }
+
+            if (lineColors == null || lineColors.Length == 0)
+            {
+                lineColors = new int[] { startLineColor };
+            }
+
+            int lineHeight = 40;
+            int minAllowedHeight = (int)Math.Ceiling(lineHeight * 2f);
+            if (signConfig.MaxHeight < minAllowedHeight)
+            {
+                signConfig.MaxHeight = minAllowedHeight;
+            }
+
+            this.signConfig = signConfig;
+            this.lineColors = lineColors;
+
+            this.showEditTools = showEditTools;
+            this.onRedrawOutline = onRedrawOutline;
+            this.onToggleDotted = onToggleDotted;
+            this.onToggleFill = onToggleFill;
+            this.onNameVisibilityChanged = onNameVisibilityChanged;
+            this.onOutlineThicknessChanged = onOutlineThicknessChanged;
+            this.onShowTitleOnEnterChanged = onShowTitleOnEnterChanged;
+
+            FontSize = signConfig.FontSize;
+
+            int idx = Array.IndexOf(lineColors, startLineColor);
+            if (idx < 0) idx = 0;
+            LineColor = lineColors[idx];
+
+            byte nvMode = (byte)startNameVisibility;
+            if (nvMode > 2) nvMode = 0;
+            NameVisibility = (TerraTagLabel.NameVisibilityMode)nvMode;
+            HideName = NameVisibility == TerraTagLabel.NameVisibilityMode.HideEverywhere;
+
+            byte otMode = (byte)startOutlineThickness;
+            if (otMode > 3) otMode = 0;
+            OutlineThickness = (TerraTagLabel.OutlineThicknessMode)otMode;
+            ShowTitleOnEnter = startShowTitleOnEnter;
+            ComposeDialog(text ?? "");
+        }
+
+
+        private void ComposeDialog(string text)
+        {
+            int idx = Array.IndexOf(lineColors, LineColor);
+            if (idx < 0) idx = 0;
+
+            float fontSize = FontSize;
+            if (fontSize <= 0f)
+            {
+                fontSize = signConfig.FontSize;
+                if (fontSize <= 0f)
+                {
+                    fontSize = 18f;
+                }
+            }
+
+            ElementBounds textAreaBounds = ElementBounds.Fixed(
+                0.0,
+                0.0,
+                signConfig.MaxWidth + 4,
+                signConfig.MaxHeight - 2
+            );
+            textareaFixedY = textAreaBounds.fixedY;
+
+            ElementBounds textAreaWithScrollBarArea = textAreaBounds.ForkBoundingParent().WithFixedPosition(0.0, 30.0);
+            ElementBounds elementBounds = textAreaWithScrollBarArea.CopyOffsetedSibling(textAreaBounds.fixedWidth + 3.0, 0.0, 0.0, 0.0).WithFixedWidth(20.0);
+
+            ElementBounds buttonCancelBounds = ElementBounds.FixedSize(0.0, 0.0)
+                .FixedUnder(textAreaWithScrollBarArea, 10.0)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedPadding(8.0, 2.0)
+                .WithFixedAlignmentOffset(-1.0, 0.0);
+
+            ElementBounds fontSizeDropdownBounds = ElementBounds.FixedSize(45.0, 22.0)
+                .FixedUnder(textAreaWithScrollBarArea, 10.0)
+                .WithAlignment(EnumDialogArea.CenterFixed)
+                .WithFixedAlignmentOffset(3.0, 0.0);
+
+            ElementBounds buttonSaveBounds = ElementBounds.FixedSize(0.0, 0.0)
+                .FixedUnder(textAreaWithScrollBarArea, 10.0)
+                .WithAlignment(EnumDialogArea.RightFixed)
+                .WithFixedPadding(8.0, 2.0);
+
+            double row1Y = signConfig.MaxHeight - 2.0 + 30.0 + 10.0 + 22.0 + 10.0;
+            double sizeToggleWidth = 180;
+            double colorLeft = (signConfig.MaxWidth + 32f - sizeToggleWidth) * 0.5f;
+            ElementBounds lineColorBounds = ElementBounds
+                .Fixed(colorLeft, row1Y + 2.0, 22, 22)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedAlignmentOffset(-1, 0)
+            ;
+
+
+            double row3Y = row1Y + 22.0 + 90.0;
+            bool hasRedrawButton = showEditTools && onRedrawOutline != null;
+            bool hasSwapDottedButton = showEditTools && onToggleDotted != null;
+            bool hasFillToggleButton = showEditTools && onToggleFill != null;
+            bool hasCompactEditToolsRow = hasRedrawButton || hasFillToggleButton || hasSwapDottedButton;
+
+            double panelContentWidth = signConfig.MaxWidth + 32.0;
+            double paddingX = 8.0;
+            double editGap = 10.0;
+            double compactEditWidth = (panelContentWidth - (paddingX * 2.0) - editGap) * 0.5;
+            double row4LeftX = paddingX;
+            double row4RightX = paddingX + compactEditWidth + editGap;
+            double row2Y = hasCompactEditToolsRow ? row3Y - 22.0 - 10.0 : row1Y + 22.0 + 10.0;
+            double row16Y = row3Y;
+            double row17Y = row3Y + 22.0 + 10.0;
+
+            double row18Y = hasCompactEditToolsRow ? row17Y : row2Y + 22.0 + 10.0;
+
+            ElementBounds outlineThicknessBounds = ElementBounds
+                .Fixed(row4LeftX, row2Y, compactEditWidth, 22.0)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedAlignmentOffset(-1.0, 0.0);
+
+            ElementBounds showTitleOnEnterBounds = ElementBounds
+                .Fixed(row4RightX, row2Y, compactEditWidth, 22.0)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedAlignmentOffset(-1.0, 0.0);
+
+            ElementBounds redrawBounds = ElementBounds
+                .Fixed(row4LeftX, row16Y, compactEditWidth, 22.0)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedAlignmentOffset(-1.0, 0.0);
+
+            ElementBounds swapDottedBounds = ElementBounds
+                .Fixed(row4RightX, row16Y, compactEditWidth, 22.0)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedAlignmentOffset(-1.0, 0.0);
+
+            ElementBounds fillToggleBounds = ElementBounds
+                .Fixed(row4LeftX, row17Y, compactEditWidth, 22.0)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedAlignmentOffset(-1.0, 0.0);
+
+            ElementBounds nameVisibilityBounds = ElementBounds
+                .Fixed(row4RightX, row18Y, compactEditWidth, 22.0)
+                .WithAlignment(EnumDialogArea.LeftFixed)
+                .WithFixedAlignmentOffset(-1.0, 0.0);
+
+            double dialogMinHeight = 220.0;
+            double dialogNeededHeight = (hasCompactEditToolsRow ? row17Y + 22.0 + 10.0 : row18Y + 22.0 + 10.0);
+            if (dialogNeededHeight + 1.0 > dialogMinHeight)
+            {
+                dialogMinHeight = dialogNeededHeight + 1.0;
+            }
+
+            ElementBounds dialogBounds = ElementBounds.FixedSize(signConfig.MaxWidth + 32, dialogMinHeight)
+                .WithFixedPadding(GuiStyle.ElementToDialogPadding);
+
+            ElementBounds bgBounds = ElementStdBounds.AutosizedMainDialog
+                .WithAlignment(EnumDialogArea.RightMiddle)
+                .WithFixedAlignmentOffset(0 - GuiStyle.DialogToScreenPadding, 0.0);
+
+            CairoFont inputFont = CairoFont.TextInput()
+                .WithFontSize(fontSize)
+                .WithFont(signConfig.FontName);
+
+            if (signConfig.BoldFont)
+            {
+                inputFont.WithWeight(FontWeight.Bold);
+            }
+
+            inputFont.LineHeightMultiplier = 0.9;
+
+            string[] fontSizeValues = new string[]
+            {
+                "14",
+                "18",
+                "20",
+                "24",
+                "28",
+                "32",
+                "36",
+                "40"
+            };
+
+            string currentFontSizeText = ((int)Math.Round(fontSize)).ToString();
+            if (!fontSizeValues.Contains(currentFontSizeText))
+            {
+                fontSizeValues = fontSizeValues.Append(currentFontSizeText).ToArray();
+            }
+
+            SingleComposer = capi.Gui
+                .CreateCompo(DialogComposerKey, bgBounds)
+                .AddShadedDialogBG(dialogBounds)
+                .AddDialogTitleBar(DialogTitle, OnTitleBarClose)
+                .BeginChildElements(dialogBounds)
+                .BeginClip(textAreaWithScrollBarArea)
+                .AddTextArea(textAreaBounds, OnTextAreaChanged, inputFont, "text")
+                .EndClip()
+                .AddIf(signConfig.WithScrollbar)
+                .AddVerticalScrollbar(OnNewScrollbarvalue, elementBounds, "scrollbar")
+                .EndIf()
+
+                .AddSmallButton(
+                    Lang.Get("Cancel"),
+                    new ActionConsumable(OnButtonCancel),
+                    buttonCancelBounds,
+                    EnumButtonStyle.Normal
+                )
+
+                .AddDropDown(
+                    fontSizeValues,
+                    fontSizeValues,
+                    fontSizeValues.IndexOf(currentFontSizeText),
+                    onfontsizechanged,
+                    fontSizeDropdownBounds
+                )
+
+                .AddSmallButton(
+                    Lang.Get("Save"),
+                    new ActionConsumable(OnButtonSave),
+                    buttonSaveBounds,
+                    EnumButtonStyle.Normal
+                )
+
+
+                .AddColorListPicker(
+                    lineColors,
+                    onLineColorChanged,
+                    lineColorBounds,
+                    (int) sizeToggleWidth,
+                    "linecolor"
+                )
+
+                .AddSmallButton(
+                    Lang.Get("Outline thickness"),
+                    new ActionConsumable(OnButtonCycleOutlineThickness),
+                    outlineThicknessBounds,
+                    EnumButtonStyle.Normal
+                )
+
+                .AddSmallButton(
+                    GetShowTitleOnEnterButtonText(),
+                    new ActionConsumable(OnButtonToggleShowTitleOnEnter),
+                    showTitleOnEnterBounds,
+                    EnumButtonStyle.Normal
+                )
+
+
+                .AddSmallButton(
+                    Lang.Get("Name visibility"),
+                    new ActionConsumable(OnButtonToggleHideName),
+                    nameVisibilityBounds,
+                    EnumButtonStyle.Normal
+                )
+
+                .AddIf(hasRedrawButton)
+                .AddSmallButton(
+                    Lang.Get("Redraw"),
+                    new ActionConsumable(OnButtonRedrawOutline),
+                    redrawBounds,
+                    EnumButtonStyle.Normal
+                )
+                .EndIf()
+
+                .AddIf(hasFillToggleButton)
+                .AddSmallButton(
+                    Lang.Get("Hide Area"),
+                    new ActionConsumable(OnButtonToggleFill),
+                    fillToggleBounds,
+                    EnumButtonStyle.Normal
+                )
+                .EndIf()
+
+                .AddIf(hasSwapDottedButton)
+                .AddSmallButton(
+                    Lang.Get("Swap Outline"),
+                    new ActionConsumable(OnButtonToggleDotted),
+                    swapDottedBounds,
+                    EnumButtonStyle.Normal
+                )
+                .EndIf()
+
+                .EndChildElements()
+                .Compose(true);
+
+            GuiComposerHelpers.GetTextArea(SingleComposer, "text")
+                .SetMaxHeight((int)(signConfig.MaxHeight * RuntimeEnv.GUIScale));
+
+            if (signConfig.WithScrollbar)
+            {
+                GuiComposerHelpers.GetScrollbar(SingleComposer, "scrollbar")
+                    .SetHeights(
+                        (float)textAreaBounds.fixedHeight,
+                        (float)textAreaBounds.fixedHeight
+                    );
+            }
+
+            if (text.Length > 0)
+            {
+                GuiComposerHelpers.GetTextArea(SingleComposer, "text")
+                    .SetValue(text, true);
+            }
+
+            GuiComposerHelpers.ColorListPickerSetValue(SingleComposer, "linecolor", idx);
+        }
+
+        private string GetShowTitleOnEnterButtonText()
+        {
+            return ShowTitleOnEnter ? "Don't show title" : "Show title";
+        }
+
+        private void RecomposeDialogPreservingText()
+        {
+            string existingText = "";
+            try
+            {
+                existingText = GuiComposerHelpers.GetTextArea(SingleComposer, "text").GetText() ?? "";
+            }
+            catch
+            {
+                existingText = "";
+            }
+
+            ComposeDialog(existingText);
+
+            try
+            {
+                SingleComposer.FocusElement(GuiComposerHelpers.GetTextArea(SingleComposer, "text").TabIndex);
+            }
+            catch
+            {
+                // ignore
+            }
+        }
+
+        private void onfontsizechanged(string code, bool selected)
+        {
+            GuiElementTextArea textArea = GuiComposerHelpers.GetTextArea(SingleComposer, "text");
+            string text = textArea.GetText();
+
+            textArea.SetFont(textArea.Font.Clone().WithFontSize(FontSize = StringUtil.ToInt(code, 0)));
+            textArea.Font.WithFontSize(FontSize = StringUtil.ToInt(code, 0));
+            textArea.SetMaxHeight((int)(signConfig.MaxHeight * RuntimeEnv.GUIScale));
+            textArea.SetValue(text, true);
+        }
+
+        private void onLineColorChanged(int index)
+        {
+            if (index < 0) index = 0;
+            if (index >= lineColors.Length) index = lineColors.Length - 1;
+
+            LineColor = lineColors[index];
+        }
+
+        public override void OnGuiOpened()
+        {
+            base.OnGuiOpened();
+            SingleComposer.FocusElement(GuiComposerHelpers.GetTextArea(SingleComposer, "text").TabIndex);
+        }
+
+        private void OnTextAreaChanged(string value)
+        {
+            GuiElementTextArea textArea = GuiComposerHelpers.GetTextArea(SingleComposer, "text");
+
+            if (signConfig.WithScrollbar)
+            {
+                GuiComposerHelpers.GetScrollbar(SingleComposer, "scrollbar")
+                    .SetNewTotalHeight((float)textArea.Bounds.fixedHeight);
+            }
+
+            OnTextChanged?.Invoke(textArea.GetText());
+        }
+
+        private void OnNewScrollbarvalue(float value)
+        {
+            GuiElementTextArea textArea = GuiComposerHelpers.GetTextArea(SingleComposer, "text");
+            textArea.Bounds.fixedY = 3.0 + textareaFixedY - value;
+            textArea.Bounds.CalcWorldBounds();
+        }
+
+        private void OnTitleBarClose()
+        {
+            OnButtonCancel();
+        }
+
+        private bool OnButtonSave()
+        {
+            string text = GuiComposerHelpers.GetTextArea(SingleComposer, "text").GetText();
+
+            OnSave?.Invoke(text, (int)FontSize, LineColor, NameVisibility);
+            didSave = true;
+            TryClose();
+            return true;
+        }
+
+        private bool OnButtonCancel()
+        {
+            TryClose();
+            return true;
+        }
+
+        private bool OnButtonToggleHideName()
+        {
+            switch (NameVisibility)
+            {
+                case TerraTagLabel.NameVisibilityMode.ShowEverywhere:
+                    NameVisibility = TerraTagLabel.NameVisibilityMode.HideOnMinimapOnly;
+                    break;
+                case TerraTagLabel.NameVisibilityMode.HideOnMinimapOnly:
+                    NameVisibility = TerraTagLabel.NameVisibilityMode.HideEverywhere;
+                    break;
+                default:
+                    NameVisibility = TerraTagLabel.NameVisibilityMode.ShowEverywhere;
+                    break;
+            }
+
+            HideName = NameVisibility == TerraTagLabel.NameVisibilityMode.HideEverywhere;
+
+            try { onNameVisibilityChanged?.Invoke(NameVisibility); } catch { }
+            return true;
+        } 
+
+        private bool OnButtonCycleOutlineThickness()
+        {
+            didToolAction = true;
+            OutlineThickness = TerraTagLabel.NextOutlineThickness(OutlineThickness);
+            try { onOutlineThicknessChanged?.Invoke(OutlineThickness); } catch { }
+            return true;
+        }
+
+        private bool OnButtonToggleShowTitleOnEnter()
+        {
+            didToolAction = true;
+            ShowTitleOnEnter = !ShowTitleOnEnter;
+            try { onShowTitleOnEnterChanged?.Invoke(ShowTitleOnEnter); } catch { }
+            RecomposeDialogPreservingText();
+            return true;
+        }
+
+        private bool OnButtonRedrawOutline()
+        {
+            didToolAction = true;
+            try { onRedrawOutline?.Invoke(); } catch { }
+            // Close the dialog immediately so the outline can be redrawn in the world behind it.
+            TryClose();
+            return true;
+        }
+
+        private bool OnButtonToggleDotted()
+        {
+            didToolAction = true;
+            try { onToggleDotted?.Invoke(); } catch { }
+            return true;
+        }
+
+        private bool OnButtonToggleFill()
+        {
+            didToolAction = true;
+            try { onToggleFill?.Invoke(); } catch { }
+            return true;
+        }
+
+        public override void OnGuiClosed()
+        {
+            // The preview marker should only remain when the user explicitly saves.
+            if (!didSave && !didToolAction)
+            {
+                OnCloseCancel?.Invoke();
+            }
+
+            base.OnGuiClosed();
+        }
+    }
+}
