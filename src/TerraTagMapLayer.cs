@@ -1231,7 +1231,7 @@ namespace TerraTag
                 -13375911, // Default line color
                 true, // Show line color & visibility options during label creation!
                 () => { creationPreviewActive = false; CancelSelection(); },
-                onToggleLineStyle: () =>
+                onToggleDotted: () =>
                 {
                     if (creationPreviewLineInvisible)
                     {
@@ -1253,12 +1253,12 @@ namespace TerraTag
                 {
                     creationPreviewFillEnabled = !creationPreviewFillEnabled;
                 },
-                onChangeNameVisibility: null,
+                onNameVisibilityChanged: null,
                 TerraTagLabel.NameVisibilityMode.ShowEverywhere,
                 creationPreviewOutlineThickness,
-                onChangeOutlineThickness: (thickness) => { creationPreviewOutlineThickness = thickness; },
-                initialShowTitleOnEnter: creationPreviewShowTitleOnEnter,
-                onChangeShowTitleOnEnter: (showTitleOnEnter) => { creationPreviewShowTitleOnEnter = showTitleOnEnter; }
+                onOutlineThicknessChanged: (thickness) => { creationPreviewOutlineThickness = thickness; },
+                startShowTitleOnEnter: creationPreviewShowTitleOnEnter,
+                onShowTitleOnEnterChanged: (showTitleOnEnter) => { creationPreviewShowTitleOnEnter = showTitleOnEnter; }
             );
 
             dlg.OnSave = (text, fontSize, lineColor, nameVisibility) =>
@@ -1340,7 +1340,7 @@ namespace TerraTag
                     if (labels[idx0].IsGlobal != TerraTagLassoState.GlobalMode) return;
                     BeginRedrawOutline(capturedId);
                 },
-                onToggleLineStyle: () =>
+                onToggleDotted: () =>
                 {
                     int idx0 = FindLabelIndexById(capturedId);
                     if (idx0 < 0) return;
@@ -1402,7 +1402,7 @@ namespace TerraTag
                         catch { }
                     }
                 },
-                onChangeNameVisibility: (nameVisibility) =>
+                onNameVisibilityChanged: (nameVisibility) =>
                 {
                     int idx0 = FindLabelIndexById(capturedId);
                     if (idx0 < 0) return;
@@ -1435,9 +1435,9 @@ namespace TerraTag
                         catch { }
                     }
                 },
-                initialNameVisibility: label.NameVisibility,
-                initialOutlineThickness: label.OutlineThickness,
-                onChangeOutlineThickness: (thickness) =>
+                startNameVisibility: label.NameVisibility,
+                startOutlineThickness: label.OutlineThickness,
+                onOutlineThicknessChanged: (thickness) =>
                 {
                     int idx0 = FindLabelIndexById(capturedId);
                     if (idx0 < 0) return;
@@ -1461,8 +1461,8 @@ namespace TerraTag
                         catch { }
                     }
                 },
-                initialShowTitleOnEnter: label.ShowTitleOnEnter,
-                onChangeShowTitleOnEnter: (showTitleOnEnter) =>
+                startShowTitleOnEnter: label.ShowTitleOnEnter,
+                onShowTitleOnEnterChanged: (showTitleOnEnter) =>
                 {
                     int idx0 = FindLabelIndexById(capturedId);
                     if (idx0 < 0) return;
@@ -2256,7 +2256,7 @@ namespace TerraTag
                         TryOpenEditDialog(idx);
                     }
                 },
-                onSetSound: () =>
+                onSounds: () =>
                 {
                     CloseContextMenu(closeDialog: false);
                     int idx = FindLabelIndexById(capturedId);
@@ -2285,22 +2285,22 @@ namespace TerraTag
 
                         soundPickerDialog = new GuiDialogTerraTagSoundPicker(capi, labels[idx].Name, entranceSounds, ambienceSounds,
                             labels[idx].EntranceSound ?? "", labels[idx].AmbienceSound ?? "",
-                            onPickEntrance: (picked) =>
+                            onEntrancePicked: (picked) =>
                             {
                                 if (store == null) return;
                                 try
                                 {
-                                    byte[] req = store.EncodeClientSetLabelSounds(capturedId, entranceSound: picked, ambienceSound: null);
+                                    byte[] req = store.EncodeClientSetLabelSounds(capturedId, entrance: picked, ambience: null);
                                     mapSink.SendMapDataToServer(this, req);
                                 }
                                 catch { }
                             },
-                            onPickAmbience: (picked) =>
+                            onAmbiencePicked: (picked) =>
                             {
                                 if (store == null) return;
                                 try
                                 {
-                                    byte[] req = store.EncodeClientSetLabelSounds(capturedId, entranceSound: null, ambienceSound: picked);
+                                    byte[] req = store.EncodeClientSetLabelSounds(capturedId, entrance: null, ambience: picked);
                                     mapSink.SendMapDataToServer(this, req);
                                 }
                                 catch { }
@@ -2320,7 +2320,7 @@ namespace TerraTag
                         DeleteLabel(idx);
                     }
                 },
-                labelName: labelName
+                title: labelName
             );
 
             contextMenuDialog = dlg;

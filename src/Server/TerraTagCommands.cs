@@ -59,7 +59,7 @@ namespace TerraTag
                 }
             }
 
-            fileConfig.GlobalEditPrivileges = NormalizePrivilegeList(TerraTagPrivilegeHelper.ServerLoadAllowedGlobalEditPrivilegesFromWorldData(sapi, allowDefaultFallback: true));
+            fileConfig.GlobalEditPrivileges = NormalizePrivilegeList(TerraTagPrivilegeHelper.ServerLoadAllowedGlobalEditPrivilegesFromWorldData(sapi, storeDefaultsIfMissing: true));
 
             return fileConfig;
         }
@@ -80,7 +80,7 @@ namespace TerraTag
                 TerraTagPrivilegeHelper.ServerStoreAllowedGlobalEditPrivilegesToWorldData(sapi, normalized);
 
                 // Do not keep in-process overrides as source-of-truth.
-                config.GlobalEditPrivileges = NormalizePrivilegeList(TerraTagPrivilegeHelper.ServerLoadAllowedGlobalEditPrivilegesFromWorldData(sapi, allowDefaultFallback: false));
+                config.GlobalEditPrivileges = NormalizePrivilegeList(TerraTagPrivilegeHelper.ServerLoadAllowedGlobalEditPrivilegesFromWorldData(sapi, storeDefaultsIfMissing: false));
                 ApplyConfigToPrivilegeHelper(config);
             }
             catch
