@@ -1,4 +1,6 @@
+using System.Text;
 using HarmonyLib;
+using OpenTK.Graphics.OpenGL;
 using Xunit;
 
 namespace TerraTag.Tests
@@ -30,6 +32,157 @@ namespace TerraTag.Tests
             host.Run("quit");
 
             Assert.Empty(PatchedMethodNames());
+        }
+
+        [Fact]
+        public void Job11_PrivilegeInteropAnswersForServerAndClientPlayer()
+        {
+            using var host = new GameHost();
+            host.Run("/terratag set global privilege builder");
+
+            Assert.Equal(new[] { "builder", "root" }, TerraTagPrivilegeInterop.GetAllowedGlobalEditPrivileges());
+            host.Run("privileges chat builder");
+            Assert.True(TerraTagPrivilegeInterop.ServerPlayerCanEditGlobalTags(host.Session.LocalServerPlayer));
+            Assert.True(TerraTagPrivilegeInterop.ClientPlayerCanEditGlobalTags(host.Session.ClientApi));
+            host.Run("privileges chat");
+            Assert.False(TerraTagPrivilegeInterop.ServerPlayerCanEditGlobalTags(host.Session.LocalServerPlayer));
+            Assert.False(TerraTagPrivilegeInterop.ClientPlayerCanEditGlobalTags(host.Session.ClientApi));
+        }
+
+        [Fact]
+        public void Job12_PrivilegeCommandsChangeTheListKeepItInTheWorldAndResendIt()
+        {
+            using var host = new GameHost();
+            host.Run("join Bob");
+
+            string added = host.Run("/terratag set global privilege builder");
+            Assert.Contains("[chat] Added 'builder'. Current list: builder, root", added);
+            Assert.Contains("[net] to Bob: map layer terratag,", added);
+            Assert.Contains("[chat] Global TerraTag edit privileges: builder, root", host.Run("/terratag list global privilege"));
+            string removed = host.Run("/terratag remove global privilege root");
+            Assert.Contains("[chat] Removed 'root'. Current list: builder", removed);
+            Assert.Contains("[net] to Bob: map layer terratag,", removed);
+            Assert.Equal("[dialog] opened World Map: Tag Region Local", host.Run("map").Trim());
+
+            host.Restart();
+            Assert.Contains("[chat] Global TerraTag edit privileges: builder", host.Run("/terratag list global privilege"));
+            Assert.Contains("[chat] Reset to defaults. Current list: root", host.Run("/terratag reset global privilege"));
+            host.Run("privileges chat");
+            Assert.Contains("[chat] Error: ", host.Run("/terratag set global privilege chat"));
+            host.Restart();
+            Assert.Contains("[chat] Global TerraTag edit privileges: root", host.Run("/terratag list global privilege"));
+        }
+
+        [Fact]
+        public void Job12_ModConfigSeedsAWorldThatHasOnlyTheDefault()
+        {
+            string folder = GameHost.NewDataFolder();
+            GameHost.WriteFile(folder, "ModConfig/TerraTagPrivileges.json", Encoding.UTF8.GetBytes("{\"GlobalEditPrivileges\": [\"admin\", \"root\"]}"));
+            using var host = new GameHost(folder);
+
+            Assert.Contains("[chat] Global TerraTag edit privileges: admin, root", host.Run("/terratag list global privilege"));
+            File.Delete(Path.Combine(folder, "ModConfig/TerraTagPrivileges.json"));
+            host.Restart();
+            Assert.Contains("[chat] Global TerraTag edit privileges: admin, root", host.Run("/terratag list global privilege"));
+        }
+
+        [Fact]
+        public void Job13_LocalAndGlobalTagsAreThereAfterRestart()
+        {
+            using var host = new GameHost();
+            host.TagArea("Home", 600, 400, 700, 500);
+            host.Run("click Tag Region Global");
+            host.TagArea("Town", 800, 400, 900, 500);
+
+            host.Restart();
+
+            Assert.False(host.Label("Home").IsGlobal);
+            Assert.True(host.Label("Town").IsGlobal);
+            host.Run("map");
+            Assert.Equal(OutlineGreen, host.Pixel(650, 400));
+            Assert.Equal(OutlineGreen, host.Pixel(850, 400));
+        }
+
+        [Fact]
+        public void Job14_FullMapZoomStopsAt6AndStepsFinelyDownTo005()
+        {
+            using var host = new GameHost();
+            host.Run("map", "move 640 415");
+
+            host.Run(Enumerable.Repeat("wheel 1", 30).ToArray());
+            Assert.Equal(6f, host.MapElement.ZoomLevel);
+            host.Run(Enumerable.Repeat("wheel -1", 23).ToArray());
+            Assert.Equal(0.25f, host.MapElement.ZoomLevel, 0.0001f);
+            host.Run("wheel -1");
+            Assert.Equal(0.225f, host.MapElement.ZoomLevel, 0.0001f);
+            host.Run(Enumerable.Repeat("wheel -1", 20).ToArray());
+            Assert.Equal(0.05f, host.MapElement.ZoomLevel, 0.0001f);
+            var chunks = host.MapElement.chunkViewBoundsBefore;
+            Assert.InRange(chunks.X2 - chunks.X1 + 1, 1, 1280 / 0.25 / 32 + 2);
+            Assert.InRange(chunks.Z2 - chunks.Z1 + 1, 1, Math.Ceiling(770 / 0.25 / 32) + 2);
+
+            host.Run("click Tag Region Local", "down 600 400", "move 700 400", "wheel 1");
+            Assert.Equal(0.05f, host.MapElement.ZoomLevel, 0.0001f);
+        }
+
+        [Fact]
+        public void Job15_ChunksAreDrawnAtWholePixelsSnappedOutwards()
+        {
+            using var host = new GameHost();
+            host.Run("map", "move 641 416", "wheel 1");
+            var view = host.MapElement.CurrentBlockViewBounds;
+            float zoom = host.MapElement.ZoomLevel;
+            Assert.NotEqual(0, view.X1 * zoom % 1);
+            Assert.NotEqual(0, view.Z1 * zoom % 1);
+
+            var chunkDraws = host.CaptureChunkDraws();
+
+            Assert.NotEmpty(chunkDraws);
+            Assert.All(chunkDraws, d =>
+            {
+                double left = (Math.Round((d.x / zoom + view.X1) / 32) * 32 - view.X1) * zoom;
+                double top = 30 + (Math.Round(((d.y - 30) / zoom + view.Z1) / 32) * 32 - view.Z1) * zoom;
+                Assert.Equal(Math.Floor(left), d.x);
+                Assert.Equal(Math.Floor(top), d.y);
+                Assert.Equal(Math.Ceiling(left + 32 * zoom), d.x + d.width);
+                Assert.Equal(Math.Ceiling(top + 32 * zoom), d.y + d.height);
+            });
+        }
+
+        [Fact]
+        public void Job16_ChunkTexturesGetSharpParametersWhenDrawnAndAgainAfterEachZoom()
+        {
+            using var host = new GameHost();
+            host.Run("map", "move 640 415", "wheel 1");
+            int textureId = host.CaptureChunkDraws().First(d => d.x <= 640 && 640 < d.x + d.width && d.y <= 415 && 415 < d.y + d.height).textureId;
+            AssertSharp(textureId);
+
+            GL.BindTexture(TextureTarget.Texture2D, textureId);
+            GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.LinearMipmapLinear);
+            GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)TextureWrapMode.Repeat);
+            host.Run("wheel 1");
+            host.CaptureChunkDraws();
+
+            AssertSharp(textureId);
+        }
+
+        internal static void AssertSharp(int textureId)
+        {
+            GL.BindTexture(TextureTarget.Texture2D, textureId);
+            var expected = new Dictionary<TextureParameterName, int>
+            {
+                [TextureParameterName.TextureBaseLevel] = 0,
+                [TextureParameterName.TextureMaxLevel] = 0,
+                [TextureParameterName.TextureMinFilter] = (int)TextureMinFilter.Linear,
+                [TextureParameterName.TextureMagFilter] = (int)TextureMagFilter.Nearest,
+                [TextureParameterName.TextureWrapS] = (int)TextureWrapMode.ClampToEdge,
+                [TextureParameterName.TextureWrapT] = (int)TextureWrapMode.ClampToEdge,
+            };
+            foreach (var (name, value) in expected)
+            {
+                GL.GetTexParameter(TextureTarget.Texture2D, name, out int actual);
+                Assert.True(value == actual, $"texture {textureId}: {name} is {actual}, expected {value}");
+            }
         }
 
         private static IEnumerable<string> PatchedMethodNames()
@@ -94,9 +247,15 @@ namespace TerraTag.Tests
 
             Assert.Contains("[dialog] opened Home: Edit | Sounds | Delete", host.Run(GameHost.RightClick(650, 450)));
             Assert.Contains("[dialog] opened TerraTag - Edit name: Home", host.Run("click Edit"));
-            host.Run("click Swap Outline", "click Hide Area", "click Outline thickness", "click Name visibility", "click Don't show title");
             host.Run("type Manor", "click Save");
-            host.Restart();
+            // Each option alone, then Cancel and a restart: only what the option sent at once is kept.
+            foreach (string option in new[] { "Swap Outline", "Hide Area", "Outline thickness", "Name visibility", "Don't show title" })
+            {
+                host.Run(GameHost.RightClick(650, 450));
+                host.Run("click Edit", "click " + option, "click Cancel");
+                host.Restart();
+                host.Run("map", "click Tag Region Local");
+            }
 
             var manor = host.Label("Manor");
             Assert.NotNull(manor);
@@ -106,7 +265,6 @@ namespace TerraTag.Tests
             Assert.Equal(TerraTagLabel.NameVisibilityMode.HideOnMinimapOnly, manor.NameVisibility);
             Assert.False(manor.ShowTitleOnEnter);
 
-            host.Run("map", "click Tag Region Local");
             host.Run(GameHost.RightClick(650, 450));
             host.Run("click Edit");
             Assert.Contains("[dialog] closed TerraTag - Edit name", host.Run("click Redraw"));
