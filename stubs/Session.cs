@@ -253,14 +253,18 @@ namespace Vintagestory.Standin
             }
         }
 
+        // One wheel event a notch.
         private void Wheel(int notches)
         {
-            var args = new MouseWheelEventArgs { delta = notches };
-            foreach (var dialog in InputDialogs().ToArray())
+            for (int i = 0; i < Math.Abs(notches); i++)
             {
-                foreach (var map in dialog.SingleComposer.Elements.OfType<GuiElementMap>()) map.SetMousePosition(mouseX, mouseY);
-                dialog.OnMouseWheel(args, mouseX, mouseY);
-                if (args.IsHandled) break;
+                var args = new MouseWheelEventArgs { delta = Math.Sign(notches) };
+                foreach (var dialog in InputDialogs().ToArray())
+                {
+                    foreach (var map in dialog.SingleComposer.Elements.OfType<GuiElementMap>()) map.SetMousePosition(mouseX, mouseY);
+                    dialog.OnMouseWheel(args, mouseX, mouseY);
+                    if (args.IsHandled) break;
+                }
             }
         }
 
