@@ -5,15 +5,11 @@ using System.Text;
 
 namespace Cairo
 {
-    public enum Format { Argb32 = 0, Rgb24 = 1 }
+    public enum Format { Argb32 = 0 }
 
     public enum FontSlant { Normal, Italic, Oblique }
 
     public enum FontWeight { Normal, Bold }
-
-    public enum Operator { Clear = 0, Source = 1, Over = 2 }
-
-    public enum LineCap { Butt, Round, Square }
 
     public enum LineJoin { Miter, Round, Bevel }
 
@@ -125,7 +121,6 @@ namespace Cairo
         [DllImport(Lib)] private static extern void cairo_save(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_restore(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_set_source_rgba(IntPtr cr, double red, double green, double blue, double alpha);
-        [DllImport(Lib)] private static extern void cairo_set_source_rgb(IntPtr cr, double red, double green, double blue);
         [DllImport(Lib)] private static extern void cairo_set_source_surface(IntPtr cr, IntPtr surface, double x, double y);
         [DllImport(Lib)] private static extern void cairo_paint(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_paint_with_alpha(IntPtr cr, double alpha);
@@ -140,18 +135,11 @@ namespace Cairo
         [DllImport(Lib)] private static extern void cairo_fill(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_fill_preserve(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_clip(IntPtr cr);
-        [DllImport(Lib)] private static extern void cairo_reset_clip(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_translate(IntPtr cr, double tx, double ty);
         [DllImport(Lib)] private static extern void cairo_scale(IntPtr cr, double sx, double sy);
         [DllImport(Lib)] private static extern void cairo_set_dash(IntPtr cr, double[] dashes, int numDashes, double offset);
         [DllImport(Lib)] private static extern void cairo_set_line_width(IntPtr cr, double width);
-        [DllImport(Lib)] private static extern double cairo_get_line_width(IntPtr cr);
-        [DllImport(Lib)] private static extern void cairo_set_operator(IntPtr cr, Operator op);
-        [DllImport(Lib)] private static extern Operator cairo_get_operator(IntPtr cr);
-        [DllImport(Lib)] private static extern void cairo_set_line_cap(IntPtr cr, LineCap cap);
-        [DllImport(Lib)] private static extern LineCap cairo_get_line_cap(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_set_line_join(IntPtr cr, LineJoin join);
-        [DllImport(Lib)] private static extern LineJoin cairo_get_line_join(IntPtr cr);
         [DllImport(Lib)] private static extern void cairo_select_font_face(IntPtr cr, byte[] family, FontSlant slant, FontWeight weight);
         [DllImport(Lib)] private static extern void cairo_set_font_size(IntPtr cr, double size);
         [DllImport(Lib)] private static extern void cairo_text_extents(IntPtr cr, byte[] utf8, out TextExtents extents);
@@ -175,8 +163,6 @@ namespace Cairo
         public void Restore() => cairo_restore(Live);
 
         public void SetSourceRGBA(double r, double g, double b, double a) => cairo_set_source_rgba(Live, r, g, b, a);
-
-        public void SetSourceRGB(double r, double g, double b) => cairo_set_source_rgb(Live, r, g, b);
 
         public void SetSourceSurface(Surface s, double x, double y) => cairo_set_source_surface(Live, s.Handle != IntPtr.Zero ? s.Handle : throw new ObjectDisposedException(s.GetType().Name), x, y);
 
@@ -206,8 +192,6 @@ namespace Cairo
 
         public void Clip() => cairo_clip(Live);
 
-        public void ResetClip() => cairo_reset_clip(Live);
-
         public void Translate(double x, double y) => cairo_translate(Live, x, y);
 
         public void Scale(double sx, double sy) => cairo_scale(Live, sx, sy);
@@ -216,25 +200,11 @@ namespace Cairo
 
         public double LineWidth
         {
-            get => cairo_get_line_width(Live);
             set => cairo_set_line_width(Live, value);
-        }
-
-        public Operator Operator
-        {
-            get => cairo_get_operator(Live);
-            set => cairo_set_operator(Live, value);
-        }
-
-        public LineCap LineCap
-        {
-            get => cairo_get_line_cap(Live);
-            set => cairo_set_line_cap(Live, value);
         }
 
         public LineJoin LineJoin
         {
-            get => cairo_get_line_join(Live);
             set => cairo_set_line_join(Live, value);
         }
 

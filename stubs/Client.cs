@@ -6,12 +6,11 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumRenderStage { Before, Opaque, Ortho, Done }
+    public enum EnumRenderStage { Ortho }
 
     public interface IRenderer : IDisposable
     {
         double RenderOrder { get; }
-        int RenderRange { get; }
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 

@@ -1,13 +1,12 @@
 // Stand-in for the Vintage Story game: the common API (Vintagestory.API.Common, .Config, .Util) that TerraTag calls.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
+    public enum EnumAppSide { Server = 1, Client = 2 }
 
     public delegate bool ActionConsumable();
 
@@ -71,7 +70,6 @@ namespace Vintagestory.API.Common
 
     public interface IAsset
     {
-        AssetLocation Location { get; }
         byte[] Data { get; }
     }
 
@@ -81,7 +79,7 @@ namespace Vintagestory.API.Common
         List<AssetLocation> GetLocations(string fullPathBeginsWith, string domain = null);
     }
 
-    public enum EnumSoundType { Sound, Ambient, Music }
+    public enum EnumSoundType { Ambient }
 
     public class SoundParams
     {
@@ -107,7 +105,6 @@ namespace Vintagestory.API.Common
     public class TextCommandCallingArgs
     {
         public IPlayer Caller;
-        public string[] RawArgs;
     }
 
     public interface ICommandArgumentParser
@@ -190,7 +187,7 @@ namespace Vintagestory.API.Common
                 string word = at + i < words.Length ? words[at + i] : null;
                 if (!parsers[i].TryParse(word)) return TextCommandResult.Error("Missing argument: " + parsers[i].ArgName);
             }
-            return handler(new TextCommandCallingArgs { Caller = caller, RawArgs = words.Skip(at).ToArray() });
+            return handler(new TextCommandCallingArgs { Caller = caller });
         }
     }
 }

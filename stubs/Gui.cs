@@ -7,15 +7,15 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumDialogArea { None, LeftTop, LeftMiddle, LeftBottom, LeftFixed, CenterTop, CenterMiddle, CenterBottom, CenterFixed, RightTop, RightMiddle, RightBottom, RightFixed, FixedTop, FixedMiddle, FixedBottom }
+    public enum EnumDialogArea { None, LeftTop, LeftFixed, CenterMiddle, CenterFixed, RightTop, RightMiddle, RightFixed }
 
     public enum EnumDialogType { Dialog, HUD }
 
-    public enum EnumButtonStyle { None, Normal, Small }
+    public enum EnumButtonStyle { Normal }
 
-    public enum EnumMouseButton { Left = 0, Middle = 1, Right = 2, None = 255 }
+    public enum EnumMouseButton { Left = 0, Right = 2, None = 255 }
 
-    public enum EnumItemType { Title, Item }
+    public enum EnumItemType { Title }
 
     public delegate void SelectionChangedDelegate(string code, bool selected);
 

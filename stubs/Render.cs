@@ -15,11 +15,11 @@ namespace OpenTK.Graphics.OpenGL
         TextureMaxLevel = 33085,
     }
 
-    public enum TextureMinFilter { Nearest = 9728, Linear = 9729, LinearMipmapLinear = 9987 }
+    public enum TextureMinFilter { Linear = 9729 }
 
-    public enum TextureMagFilter { Nearest = 9728, Linear = 9729 }
+    public enum TextureMagFilter { Nearest = 9728 }
 
-    public enum TextureWrapMode { Repeat = 10497, ClampToEdge = 33071 }
+    public enum TextureWrapMode { ClampToEdge = 33071 }
 
     public static class GL
     {

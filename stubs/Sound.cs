@@ -10,7 +10,6 @@ namespace Vintagestory.Standin
 {
     public class Asset : IAsset
     {
-        public AssetLocation Location { get; set; }
         public string FilePath;
         public byte[] Data => File.ReadAllBytes(FilePath);
     }
@@ -28,7 +27,7 @@ namespace Vintagestory.Standin
                 foreach (string file in Directory.GetFiles(domainDir, "*", SearchOption.AllDirectories))
                 {
                     var location = new AssetLocation(Path.GetFileName(domainDir).ToLowerInvariant(), Path.GetRelativePath(domainDir, file).Replace('\\', '/'));
-                    AllAssets[location] = new Asset { Location = location, FilePath = file };
+                    AllAssets[location] = new Asset { FilePath = file };
                 }
             }
         }

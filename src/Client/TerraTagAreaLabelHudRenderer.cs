@@ -23,7 +23,6 @@ namespace TerraTag
         private float shownSeconds;
 
         public double RenderOrder => 0.9;
-        public int RenderRange => 0;
 
         public TerraTagAreaLabelHudRenderer(ICoreClientAPI capi)
         {
