@@ -462,7 +462,7 @@ namespace Vintagestory.Standin
     public sealed class RenderApi : IRenderAPI
     {
         private readonly Dictionary<int, (byte[] data, int width, int height, int stride)> textures = new Dictionary<int, (byte[], int, int, int)>();
-        private int nextId = 1;
+        private static int nextId = 1; // one texture name space for the process, names never given out twice
         internal Context Frame;
         public readonly List<(int textureId, float x, float y, float width, float height)> Draws = new List<(int, float, float, float, float)>();
 

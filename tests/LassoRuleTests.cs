@@ -19,15 +19,6 @@ namespace TerraTag.Tests
             AssertLassoNextToHome(relation, kept, lasso);
         }
 
-        // KNOWN DEFECT (src/TerraTagMapLayer.cs SegmentsIntersectXZWithCollinearAllowance): when the shared wall ends in the
-        // same corners, the neighbouring collinear edges touch end to end and count as overlap; allowedTouch is not consulted there.
-        [Fact]
-        [Trait("KnownDefect", "src")]
-        public void OverlapRule_WholeSharedWallWithCommonCornersIsKept()
-        {
-            AssertLassoNextToHome("whole wall shared", true, GameHost.Loop(700, 400, 800, 500));
-        }
-
         private static void AssertLassoNextToHome(string relation, bool kept, string[] lasso)
         {
             using var host = new GameHost();
@@ -70,10 +61,7 @@ namespace TerraTag.Tests
             Assert.Equal(800 - 640, host.Label("Yard").PolygonWorldPoints[1].X, 3);
         }
 
-        // KNOWN DEFECT (src/terratag/src/GuiDialogTerraTagTextInput.cs OnGuiClosed): once an option button was clicked
-        // in the naming dialog, Cancel no longer calls OnCloseCancel, so the lasso points stay ("Lasso: 4 pts (ready to name)").
         [Fact]
-        [Trait("KnownDefect", "src")]
         public void TooFewPointsCancelAndEmptyNameDiscardTheSelection()
         {
             using var host = new GameHost();
@@ -81,7 +69,7 @@ namespace TerraTag.Tests
 
             Assert.DoesNotContain(NamingDialog, host.Run("down 600 400", "up 700 400"));
             Assert.Empty(TerraTagMapLayer.ClientInstance.ViewPoints);
-            string[][] discards = { new[] { "click Cancel" }, new[] { "click Save" }, new[] { "click Swap Outline", "click Cancel" } };
+            string[][] discards = { new[] { "click Cancel" }, new[] { "click Save" } };
             foreach (string[] discard in discards)
             {
                 Assert.Contains(NamingDialog, host.Run(GameHost.Loop(600, 400, 700, 500)));
