@@ -89,6 +89,31 @@ namespace TerraTag.Tests
         }
 
         [Fact]
+        public void Job04_TagsAreDrawnInTheirStyleWithNamePlatesAndTheLassoWhileDragging()
+        {
+            using var host = new GameHost();
+            host.Run("map", "click Tag Region Local");
+            host.Run(GameHost.Loop(500, 400, 600, 500));
+            host.Run("type Field", "click Hide Area", "click Save");
+            host.Run(GameHost.Loop(700, 400, 800, 500));
+            host.Run("type Wood", "click Name visibility", "click Name visibility", "click Save");
+
+            var frame = host.Session.CaptureFrame();
+            uint terrain = frame.GetPixel(300, 300);
+            Assert.Equal(OutlineGreen, frame.GetPixel(550, 400));
+            Assert.Equal(OutlineGreen, frame.GetPixel(750, 400));
+            Assert.NotEqual(terrain, frame.GetPixel(520, 480));
+            Assert.Equal(terrain, frame.GetPixel(720, 480));
+            var namePlates = host.Session.Render.Draws.Where(d => d.width < 200 && d.width != 32).ToList();
+            Assert.Equal(host.Label("Field").NameTexture.TextureId, Assert.Single(namePlates).textureId);
+
+            host.Run("down 300 200", "move 400 200", "move 400 300");
+            Assert.Equal(0xFFFFFFFF, host.Session.CaptureFrame().GetPixel(400, 250));
+            host.Run("up 300 300");
+            Assert.NotEqual(0xFFFFFFFF, host.Session.CaptureFrame().GetPixel(400, 250));
+        }
+
+        [Fact]
         public void Job05_ContextMenuEditRenamesSendsOptionsAndRedrawsOutline()
         {
             using var host = new GameHost();
@@ -178,6 +203,59 @@ namespace TerraTag.Tests
 
             Assert.Equal("terratagsounds:sounds/entrance/door.ogg", host.Label("Home").EntranceSound);
             Assert.Equal("terratagsounds:sounds/ambience/wind.ogg", host.Label("Home").AmbienceSound);
+        }
+
+        // Home (world -40..60, -15..85) has an entrance (1 s) and a looping ambience (2 s); Yard (160..260) only an entrance and no title.
+        private static GameHost HostWithTwoSoundedAreas()
+        {
+            string folder = GameHost.NewDataFolder();
+            GameHost.WriteFile(folder, "assets/terratagsounds/sounds/entrance/door.ogg", GameHost.TinyOgg(1.0));
+            GameHost.WriteFile(folder, "assets/terratagsounds/sounds/ambience/wind.ogg", GameHost.TinyOgg(2.0));
+            var host = new GameHost(folder);
+            host.TagArea("Home", 600, 400, 700, 500);
+            host.Run(GameHost.Loop(800, 400, 900, 500));
+            host.Run("type Yard", "click Don't show title", "click Save");
+            host.Run(GameHost.RightClick(650, 450));
+            host.Run("click Sounds", "click door", "click Ambience", "click wind", "close");
+            host.Run(GameHost.RightClick(850, 450));
+            host.Run("click Sounds", "click door", "close", "close", "goto 500 500", "wait 500");
+            return host;
+        }
+
+        [Fact]
+        public void Job09_EnteringAnAreaShowsItsTitleAndPlaysEntranceThenAmbience()
+        {
+            using var host = HostWithTwoSoundedAreas();
+
+            string entering = host.Run("goto 0 30", "wait 300");
+            Assert.Contains("[sound] start terratagsounds:sounds/entrance/door.ogg", entering);
+            Assert.DoesNotContain("wind", entering);
+            host.Run("wait 500");
+            host.Session.CaptureFrame();
+            Assert.Contains(host.Session.Render.Draws, d => d.y == 800 * 0.12f);
+            Assert.Contains("[sound] start terratagsounds:sounds/ambience/wind.ogg (loop)", host.Run("wait 1000"));
+
+            string switching = host.Run("goto 200 30", "wait 300");
+            Assert.Contains("[sound] fade-out terratagsounds:sounds/ambience/wind.ogg", switching);
+            Assert.Contains("[sound] start terratagsounds:sounds/entrance/door.ogg", switching);
+            host.Session.CaptureFrame();
+            Assert.DoesNotContain(host.Session.Render.Draws, d => d.y == 800 * 0.12f);
+
+            Assert.Contains("[sound] fade-out terratagsounds:sounds/entrance/door.ogg", host.Run("goto 500 500", "wait 300"));
+        }
+
+        [Fact]
+        public void Job10_ExternalOverrideSilencesTheSoundsUntilTheLeaseIsDisposed()
+        {
+            using var host = HostWithTwoSoundedAreas();
+            host.Run("goto 0 30", "wait 300");
+
+            var lease = TerraTagSoundInterop.AcquireExternalOverride(1f);
+            Assert.Contains("[sound] fade-out terratagsounds:sounds/entrance/door.ogg over 1s", host.NewOutput());
+            Assert.DoesNotContain("[sound] start", host.Run("goto 500 500", "wait 300", "goto 0 30", "wait 3000"));
+
+            lease.Dispose();
+            Assert.Contains("[sound] start terratagsounds:sounds/entrance/door.ogg", host.Run("wait 100"));
         }
 
         [Fact]
@@ -310,7 +388,7 @@ namespace TerraTag.Tests
             AssertSharp(textureId);
         }
 
-        internal static void AssertSharp(int textureId)
+        private static void AssertSharp(int textureId)
         {
             GL.BindTexture(TextureTarget.Texture2D, textureId);
             var expected = new Dictionary<TextureParameterName, int>
