@@ -56,19 +56,12 @@ namespace Vintagestory.API.Client
         public CairoFont WithWeight(FontWeight weight) { FontWeight = weight; return this; }
         public CairoFont Clone() => (CairoFont)MemberwiseClone();
 
-        public void SetupContext(Context ctx)
-        {
-            ctx.SelectFontFace(Fontname, FontSlant.Normal, FontWeight);
-            ctx.SetFontSize(UnscaledFontsize * RuntimeScale);
-        }
-
-        internal static double RuntimeScale => Vintagestory.API.Config.RuntimeEnv.GUIScale;
-
         public double TextWidth(string text)
         {
             using var surface = new ImageSurface(Format.Argb32, 1, 1);
             using var ctx = new Context(surface);
-            SetupContext(ctx);
+            ctx.SelectFontFace(Fontname, FontSlant.Normal, FontWeight);
+            ctx.SetFontSize(UnscaledFontsize * Vintagestory.API.Config.RuntimeEnv.GUIScale);
             return ctx.TextExtents(text ?? "").XAdvance;
         }
     }
@@ -560,7 +553,6 @@ namespace Vintagestory.API.Client
                 if (x > 0 && x + startBounds.fixedWidth > maxLineWidth) { x = 0; y += startBounds.fixedHeight + 5; }
                 var bounds = startBounds.CopyOffsetedSibling(x, y, 0, 0);
                 x += startBounds.fixedWidth + 5;
-                int index = i;
                 Add(new GuiElementColorListPicker(Api, colors[i], i, idx => { GuiComposerHelpers.ColorListPickerSetValue(this, key, idx); onToggle?.Invoke(idx); }, bounds), key + "-" + i);
             }
             return this;

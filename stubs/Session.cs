@@ -218,9 +218,9 @@ namespace Vintagestory.Standin
                     default: Print("[error] unknown command: " + words[0]); break;
                 }
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+            catch (Exception e)
             {
-                Print("[error] malformed command: " + line);
+                Print("[error] " + line + ": " + e.Message);
             }
             Pump();
         }
