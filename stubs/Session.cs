@@ -468,7 +468,6 @@ namespace Vintagestory.Standin
 
         public int FrameWidth => (int)ElementBounds.ScreenWidth;
         public int FrameHeight => (int)ElementBounds.ScreenHeight;
-        public int TextureCount => textures.Count;
 
         internal int Load(ImageSurface surface)
         {
