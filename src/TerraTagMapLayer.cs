@@ -308,7 +308,7 @@ namespace TerraTag
                     if (!string.IsNullOrEmpty(excludeId) && lbl.Id == excludeId) continue;
 
                     var otherWp = lbl.PolygonWorldPoints;
-                    if (otherWp == null || otherWp.Count < 3) continue;
+                    if (otherWp == null || otherWp.Count < 3 || lbl.IsPath) continue;
 
                     if (PolygonsOverlapXZ(worldPoints, otherWp))
                     {
@@ -1639,7 +1639,7 @@ namespace TerraTag
                     for (int oi = 0; oi < globalLabels.Count; oi++)
                     {
                         var otherWp = globalLabels[oi].PolygonWorldPoints;
-                        if (otherWp == null || otherWp.Count < 3) continue;
+                        if (otherWp == null || otherWp.Count < 3 || globalLabels[oi].IsPath) continue;
 
                         if (PolygonsOverlapXZ(msg.Points, otherWp))
                         {
@@ -1654,7 +1654,7 @@ namespace TerraTag
                     for (int oi = 0; oi < list.Count; oi++)
                     {
                         var otherWp = list[oi].PolygonWorldPoints;
-                        if (otherWp == null || otherWp.Count < 3) continue;
+                        if (otherWp == null || otherWp.Count < 3 || list[oi].IsPath) continue;
 
                         if (PolygonsOverlapXZ(msg.Points, otherWp))
                         {
@@ -1713,7 +1713,7 @@ namespace TerraTag
                     for (int li = 0; li < globalLabels.Count; li++)
                     {
                         var otherWp = globalLabels[li].PolygonWorldPoints;
-                        if (otherWp == null || otherWp.Count < 3) continue;
+                        if (otherWp == null || otherWp.Count < 3 || globalLabels[li].IsPath) continue;
 
                         if (PolygonsOverlapXZ(msg.Points, otherWp))
                         {
@@ -1775,7 +1775,7 @@ namespace TerraTag
                         {
                             if (li == gIdx) continue;
                             var otherWp = globalLabels[li].PolygonWorldPoints;
-                            if (otherWp == null || otherWp.Count < 3) continue;
+                            if (otherWp == null || otherWp.Count < 3 || globalLabels[li].IsPath) continue;
                             if (PolygonsOverlapXZ(msg.Points, otherWp))
                             {
                                 return;
@@ -1797,7 +1797,7 @@ namespace TerraTag
                     for (int li = 0; li < globalLabels.Count; li++)
                     {
                         var otherWp = globalLabels[li].PolygonWorldPoints;
-                        if (otherWp == null || otherWp.Count < 3) continue;
+                        if (otherWp == null || otherWp.Count < 3 || globalLabels[li].IsPath) continue;
                         if (PolygonsOverlapXZ(msg.Points, otherWp))
                         {
                             return;
@@ -1816,7 +1816,7 @@ namespace TerraTag
                         {
                             if (li == i) continue;
                             var otherWp = list[li].PolygonWorldPoints;
-                            if (otherWp == null || otherWp.Count < 3) continue;
+                            if (otherWp == null || otherWp.Count < 3 || list[li].IsPath) continue;
                             if (PolygonsOverlapXZ(msg.Points, otherWp))
                             {
                                 return;

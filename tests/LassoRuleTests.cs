@@ -47,6 +47,19 @@ namespace TerraTag.Tests
         }
 
         [Fact]
+        public void AnAreaAcrossTheOpenEndOfAPathIsKept()
+        {
+            using var host = new GameHost();
+            host.Run("map", "click Tag Region Local", "down 500 300", "move 650 500", "key shift down", "up 800 300", "key shift up", "type Road", "click Save");
+            Assert.Equal(3, host.Label("Road").PolygonWorldPoints.Count);
+
+            // Across the line that would close the V, touching neither of its arms: the client and the server keep it.
+            Assert.Contains(NamingDialog, host.Run(GameHost.Loop(600, 250, 700, 350)));
+            host.Run("type Field", "click Save");
+            Assert.NotNull(host.Label("Field"));
+        }
+
+        [Fact]
         public void CtrlSnapsLassoPointsOntoANearbyOutline()
         {
             using var host = new GameHost();
