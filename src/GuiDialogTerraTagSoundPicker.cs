@@ -155,8 +155,8 @@ namespace TerraTag
                 bottomActionWidth,
                 ActionButtonHeight);
 
-            CairoFont fontEntrance = CairoFont.WhiteDetailText();
-            CairoFont fontAmbience = CairoFont.WhiteDetailText();
+            CairoFont tabFont = CairoFont.WhiteDetailText();
+            CairoFont listFont = CairoFont.WhiteDetailText();
 
             entranceTabSelected = true;
             currentItems = BuildConfigItems(entranceTabSelected);
@@ -168,21 +168,21 @@ namespace TerraTag
 
                     .AddToggleButton(
                         Lang.Get("Entrance"),
-                        fontEntrance,
+                        tabFont,
                         OnEntranceTabToggled,
                         entranceTabButtonBounds,
                         EntranceTabButtonKey)
 
                     .AddToggleButton(
                         Lang.Get("Ambience"),
-                        fontEntrance,
+                        tabFont,
                         OnAmbienceTabToggled,
                         ambienceTabButtonBounds,
                         AmbienceTabButtonKey)
 
                     .AddInset(listBounds, 2, 0.85f)
                     .BeginClip(listBounds)
-                        .AddConfigList(currentItems, OnListItemClicked, fontAmbience, listInnerBounds, ListKey)
+                        .AddConfigList(currentItems, OnListItemClicked, listFont, listInnerBounds, ListKey)
                     .EndClip()
                     .AddVerticalScrollbar(OnListScrollbarChanged, scrollbarBounds, ScrollbarKey)
 

@@ -141,7 +141,7 @@ namespace TerraTag
             textareaFixedY = textAreaBounds.fixedY;
 
             ElementBounds textAreaWithScrollBarArea = textAreaBounds.ForkBoundingParent().WithFixedPosition(0.0, 30.0);
-            ElementBounds elementBounds = textAreaWithScrollBarArea.CopyOffsetedSibling(textAreaBounds.fixedWidth + 3.0, 0.0, 0.0, 0.0).WithFixedWidth(20.0);
+            ElementBounds scrollbarBounds = textAreaWithScrollBarArea.CopyOffsetedSibling(textAreaBounds.fixedWidth + 3.0, 0.0, 0.0, 0.0).WithFixedWidth(20.0);
 
             ElementBounds buttonCancelBounds = ElementBounds.FixedSize(0.0, 0.0)
                 .FixedUnder(textAreaWithScrollBarArea, 10.0)
@@ -160,8 +160,8 @@ namespace TerraTag
                 .WithFixedPadding(8.0, 2.0);
 
             double row1Y = signConfig.MaxHeight - 2.0 + 30.0 + 10.0 + 22.0 + 10.0;
-            double sizeToggleWidth = 180;
-            double colorLeft = (signConfig.MaxWidth + 32f - sizeToggleWidth) * 0.5f;
+            double colorPickerWidth = 180;
+            double colorLeft = (signConfig.MaxWidth + 32f - colorPickerWidth) * 0.5f;
             ElementBounds lineColorBounds = ElementBounds
                 .Fixed(colorLeft, row1Y + 2.0, 22, 22)
                 .WithAlignment(EnumDialogArea.LeftFixed)
@@ -179,46 +179,45 @@ namespace TerraTag
             double paddingX = 8.0;
             double editGap = 10.0;
             double compactEditWidth = (panelContentWidth - (paddingX * 2.0) - editGap) * 0.5;
-            double row4LeftX = paddingX;
-            double row4RightX = paddingX + compactEditWidth + editGap;
+            double leftColumnX = paddingX;
+            double rightColumnX = paddingX + compactEditWidth + editGap;
             double row2Y = hasCompactEditToolsRow ? row3Y - 22.0 - 10.0 : row1Y + 22.0 + 10.0;
-            double row16Y = row3Y;
-            double row17Y = row3Y + 22.0 + 10.0;
+            double row4Y = row3Y + 22.0 + 10.0;
 
-            double row18Y = hasCompactEditToolsRow ? row17Y : row2Y + 22.0 + 10.0;
+            double nameVisibilityRowY = hasCompactEditToolsRow ? row4Y : row2Y + 22.0 + 10.0;
 
             ElementBounds outlineThicknessBounds = ElementBounds
-                .Fixed(row4LeftX, row2Y, compactEditWidth, 22.0)
+                .Fixed(leftColumnX, row2Y, compactEditWidth, 22.0)
                 .WithAlignment(EnumDialogArea.LeftFixed)
                 .WithFixedAlignmentOffset(-1.0, 0.0);
 
             ElementBounds showTitleOnEnterBounds = ElementBounds
-                .Fixed(row4RightX, row2Y, compactEditWidth, 22.0)
+                .Fixed(rightColumnX, row2Y, compactEditWidth, 22.0)
                 .WithAlignment(EnumDialogArea.LeftFixed)
                 .WithFixedAlignmentOffset(-1.0, 0.0);
 
             ElementBounds redrawBounds = ElementBounds
-                .Fixed(row4LeftX, row16Y, compactEditWidth, 22.0)
+                .Fixed(leftColumnX, row3Y, compactEditWidth, 22.0)
                 .WithAlignment(EnumDialogArea.LeftFixed)
                 .WithFixedAlignmentOffset(-1.0, 0.0);
 
             ElementBounds swapDottedBounds = ElementBounds
-                .Fixed(row4RightX, row16Y, compactEditWidth, 22.0)
+                .Fixed(rightColumnX, row3Y, compactEditWidth, 22.0)
                 .WithAlignment(EnumDialogArea.LeftFixed)
                 .WithFixedAlignmentOffset(-1.0, 0.0);
 
             ElementBounds fillToggleBounds = ElementBounds
-                .Fixed(row4LeftX, row17Y, compactEditWidth, 22.0)
+                .Fixed(leftColumnX, row4Y, compactEditWidth, 22.0)
                 .WithAlignment(EnumDialogArea.LeftFixed)
                 .WithFixedAlignmentOffset(-1.0, 0.0);
 
             ElementBounds nameVisibilityBounds = ElementBounds
-                .Fixed(row4RightX, row18Y, compactEditWidth, 22.0)
+                .Fixed(rightColumnX, nameVisibilityRowY, compactEditWidth, 22.0)
                 .WithAlignment(EnumDialogArea.LeftFixed)
                 .WithFixedAlignmentOffset(-1.0, 0.0);
 
             double dialogMinHeight = 220.0;
-            double dialogNeededHeight = (hasCompactEditToolsRow ? row17Y + 22.0 + 10.0 : row18Y + 22.0 + 10.0);
+            double dialogNeededHeight = (hasCompactEditToolsRow ? row4Y + 22.0 + 10.0 : nameVisibilityRowY + 22.0 + 10.0);
             if (dialogNeededHeight + 1.0 > dialogMinHeight)
             {
                 dialogMinHeight = dialogNeededHeight + 1.0;
@@ -269,7 +268,7 @@ namespace TerraTag
                 .AddTextArea(textAreaBounds, OnTextAreaChanged, inputFont, "text")
                 .EndClip()
                 .AddIf(signConfig.WithScrollbar)
-                .AddVerticalScrollbar(OnNewScrollbarvalue, elementBounds, "scrollbar")
+                .AddVerticalScrollbar(OnNewScrollbarvalue, scrollbarBounds, "scrollbar")
                 .EndIf()
 
                 .AddSmallButton(
@@ -299,7 +298,7 @@ namespace TerraTag
                     lineColors,
                     onLineColorChanged,
                     lineColorBounds,
-                    (int) sizeToggleWidth,
+                    (int) colorPickerWidth,
                     "linecolor"
                 )
 

@@ -164,9 +164,9 @@ public sealed class TerraTagLabel
         int n = pts.Count;
         if (n >= 4)
         {
-            var f = pts[0];
-            var ir = pts[n - 1];
-            if (Math.Abs(f.X - ir.X) <= 1e-9 && Math.Abs(f.Y - ir.Y) <= 1e-9 && Math.Abs(f.Z - ir.Z) <= 1e-9)
+            var first = pts[0];
+            var last = pts[n - 1];
+            if (Math.Abs(first.X - last.X) <= 1e-9 && Math.Abs(first.Y - last.Y) <= 1e-9 && Math.Abs(first.Z - last.Z) <= 1e-9)
             {
                 n--;
             }

@@ -1503,13 +1503,13 @@ namespace TerraTag
 
         public void SaveServer(Dictionary<string, List<TerraTagLabel>> labelsByOwner, List<TerraTagLabel> globalLabels)
         {
-            var scapi = api as ICoreServerAPI;
-            if (scapi == null) return;
+            var sapi = api as ICoreServerAPI;
+            if (sapi == null) return;
 
             try
             {
                 byte[] data = EncodeWorldData(labelsByOwner, globalLabels);
-                scapi.WorldManager.SaveGame.StoreData(saveKey, data);
+                sapi.WorldManager.SaveGame.StoreData(saveKey, data);
             }
             catch
             {
@@ -1524,12 +1524,12 @@ namespace TerraTag
 
         public void LoadServerInto(Dictionary<string, List<TerraTagLabel>> labelsByOwner, List<TerraTagLabel> globalLabels)
         {
-            var scapi = api as ICoreServerAPI;
-            if (scapi == null) return;
+            var sapi = api as ICoreServerAPI;
+            if (sapi == null) return;
 
             try
             {
-                byte[] data = scapi.WorldManager.SaveGame.GetData(saveKey);
+                byte[] data = sapi.WorldManager.SaveGame.GetData(saveKey);
                 if (data == null || data.Length == 0) return;
 
                 DecodeWorldDataInto(data, labelsByOwner, globalLabels);

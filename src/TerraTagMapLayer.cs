@@ -191,8 +191,8 @@ namespace TerraTag
 
             try
             {
-                byte[] req4 = store.EncodeClientRequestSync();
-                mapSink.SendMapDataToServer(this, req4);
+                byte[] req = store.EncodeClientRequestSync();
+                mapSink.SendMapDataToServer(this, req);
             }
             catch
             {
@@ -1418,9 +1418,9 @@ namespace TerraTag
                     lbl.NameVisibility = nameVisibility;
                     lbl.HideName = nameVisibility == TerraTagLabel.NameVisibilityMode.HideEverywhere;
 
-                    bool wasBubbleMode = oldMode == TerraTagLabel.NameVisibilityMode.HideEverywhere;
-                    bool nowBubbleMode = nameVisibility == TerraTagLabel.NameVisibilityMode.HideEverywhere;
-                    if (wasBubbleMode != nowBubbleMode)
+                    bool wasHiddenEverywhere = oldMode == TerraTagLabel.NameVisibilityMode.HideEverywhere;
+                    bool nowHiddenEverywhere = nameVisibility == TerraTagLabel.NameVisibilityMode.HideEverywhere;
+                    if (wasHiddenEverywhere != nowHiddenEverywhere)
                     {
                         lbl.DisposeClientTextures();
                     }
@@ -2190,8 +2190,8 @@ namespace TerraTag
             {
                 try
                 {
-                    byte[] req2 = store.EncodeClientDelete(lbl.Id);
-                    mapSink.SendMapDataToServer(this, req2);
+                    byte[] req = store.EncodeClientDelete(lbl.Id);
+                    mapSink.SendMapDataToServer(this, req);
                 }
                 catch
                 {

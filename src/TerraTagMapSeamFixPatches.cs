@@ -31,18 +31,18 @@ namespace TerraTag
             double y2 = y + __instance.Texture.Height * map.ZoomLevel;
 
             // Snap outward to whole pixels so neighbouring chunks leave no seams.
-            int left0 = (int)Math.Floor(x);
-            int top0 = (int)Math.Floor(y);
+            int left = (int)Math.Floor(x);
+            int top = (int)Math.Floor(y);
             int right = (int)Math.Ceiling(x2);
             int bottom = (int)Math.Ceiling(y2);
 
-            int renderW = Math.Max(1, right - left0);
-            int renderH = Math.Max(1, bottom - top0);
+            int renderW = Math.Max(1, right - left);
+            int renderH = Math.Max(1, bottom - top);
 
             map.Api.Render.Render2DTexture(
                 __instance.Texture.TextureId,
-                left0,
-                top0,
+                left,
+                top,
                 renderW,
                 renderH,
                 __instance.renderZ

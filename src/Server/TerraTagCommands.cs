@@ -49,13 +49,13 @@ namespace TerraTag
 
             if (worldIsBaseline)
             {
-                TerraTagPrivilegesConfig? remoteConfig = null;
-                try { remoteConfig = sapi.LoadModConfig<TerraTagPrivilegesConfig>(ConfigFileName); } catch { remoteConfig = null; }
+                TerraTagPrivilegesConfig? modConfig = null;
+                try { modConfig = sapi.LoadModConfig<TerraTagPrivilegesConfig>(ConfigFileName); } catch { modConfig = null; }
 
-                List<string> remotePrivs = NormalizePrivilegeList(remoteConfig?.GlobalEditPrivileges);
-                if (remotePrivs.Count > 0 && !SequenceEqualOrdinal(remotePrivs, builtInDefaults))
+                List<string> modConfigPrivs = NormalizePrivilegeList(modConfig?.GlobalEditPrivileges);
+                if (modConfigPrivs.Count > 0 && !SequenceEqualOrdinal(modConfigPrivs, builtInDefaults))
                 {
-                    TerraTagPrivilegeHelper.ServerStoreAllowedGlobalEditPrivilegesToWorldData(sapi, remotePrivs);
+                    TerraTagPrivilegeHelper.ServerStoreAllowedGlobalEditPrivilegesToWorldData(sapi, modConfigPrivs);
                 }
             }
 
