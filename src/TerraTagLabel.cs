@@ -35,7 +35,7 @@ public sealed class TerraTagLabel
 
     public bool IsGlobal = false;
 
-    public int LineColor = (0xFF << 24) | 0x33E659;
+    public int LineColor = TerraTagLabelStore.DefaultLineColor;
     public bool LineDotted = false;
     public bool LineInvisible = false;
     public bool FillEnabled = false;

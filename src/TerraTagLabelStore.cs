@@ -23,7 +23,7 @@ namespace TerraTag
         private const int MaxPointsPerLabel = 8192;
         private const int MaxNameLength = 128;
         private const int MaxSoundIdLength = 256;
-        private const int MaxGlobalLabels = 8192;
+        internal const int MaxGlobalLabels = 8192;
 
         private const int DefaultLabelFontSize = 18;
 
@@ -36,7 +36,7 @@ namespace TerraTag
         // Allowed line colors — curated palette. Index 0 is the default.
         internal static readonly int[] AllowedLineColors = new int[]
         {
-            -13375911,
+            DefaultLineColor,
             -13379841,
             -7590,
             -26052,

@@ -38,7 +38,7 @@ namespace TerraTag
         private bool selectionIsPath;
         private bool isEditingOutline;
         private const float MagnetSnapRadius = 15f;        // pixels
-        private const float MagnetSnapRadiusSq = 225f;     // 15*15
+        private const float MagnetSnapRadiusSq = MagnetSnapRadius * MagnetSnapRadius;
         private string editingOutlineLabelId = "";
 
         public static TerraTagMapLayer ClientInstance;
@@ -68,7 +68,7 @@ namespace TerraTag
         internal const float ContextMenuPadding = 10f;
         internal const float ContextMenuGap = 10f;
         internal const float ContextMenuTitleBarHeight = 30f;
-        internal const float ContextMenuHeight = (44f + 10f + 44f + 10f + 44f) + 10f + 30f + 10f; // 202
+        internal const float ContextMenuHeight = (ContextMenuItemHeight + ContextMenuGap + ContextMenuItemHeight + ContextMenuGap + ContextMenuItemHeight) + ContextMenuPadding + ContextMenuTitleBarHeight + ContextMenuPadding; // 202
 
         // Anchor picking radius in view pixels (matches renderer AnchorSize roughly)
         private const float AnchorPickRadius = 16f;
@@ -984,7 +984,7 @@ namespace TerraTag
             bool previewDotted = false;
             bool previewInvisible = false;
             bool previewFill = false;
-            int previewLineColor = -13375911;
+            int previewLineColor = TerraTagLabelStore.DefaultLineColor;
             TerraTagLabel.OutlineThicknessMode previewOutlineThickness = TerraTagLabel.OutlineThicknessMode.Medium;
 
             if (!isDragging && !isEditingOutline && creationPreviewActive && nameDialog != null && nameDialog.IsOpened())
@@ -1187,7 +1187,7 @@ namespace TerraTag
 
             // Only do lasso behavior when lasso mode is active
             if (TerraTagLassoState.Active
-                && (args.Button == EnumMouseButton.Left || (int)args.Button == 255))
+                && (args.Button == EnumMouseButton.Left || args.Button == EnumMouseButton.None))
             {
                 if (isDragging)
                 {
@@ -1228,7 +1228,7 @@ namespace TerraTag
                 capi,
                 cfg,
                 TerraTagLabelStore.AllowedLineColors,
-                -13375911, // Default line color
+                TerraTagLabelStore.DefaultLineColor,
                 true, // Show line color & visibility options during label creation!
                 () => { creationPreviewActive = false; CancelSelection(); },
                 onToggleDotted: () =>
@@ -1703,7 +1703,7 @@ namespace TerraTag
                 if (msg.Points.Count < (isPath ? 2 : 3)) return;
 
                 if (!TerraTagPrivilegeHelper.ServerPlayerCanUseGlobal(fromPlayer)) return;
-                if (globalLabels.Count >= 8192) return;
+                if (globalLabels.Count >= TerraTagLabelStore.MaxGlobalLabels) return;
 
                 bool ignoreOverlap = msg.HasIgnoreOverlap && msg.IgnoreOverlap;
 
