@@ -81,7 +81,7 @@ namespace TerraTag
             }
 
             int lineHeight = 40;
-            int minAllowedHeight = (int)Math.Ceiling(lineHeight * 2f);
+            int minAllowedHeight = lineHeight * 2;
             if (signConfig.MaxHeight < minAllowedHeight)
             {
                 signConfig.MaxHeight = minAllowedHeight;
@@ -228,7 +228,7 @@ namespace TerraTag
 
             ElementBounds bgBounds = ElementStdBounds.AutosizedMainDialog
                 .WithAlignment(EnumDialogArea.RightMiddle)
-                .WithFixedAlignmentOffset(0 - GuiStyle.DialogToScreenPadding, 0.0);
+                .WithFixedAlignmentOffset(-GuiStyle.DialogToScreenPadding, 0.0);
 
             CairoFont inputFont = CairoFont.TextInput()
                 .WithFontSize(fontSize)
@@ -354,12 +354,12 @@ namespace TerraTag
                 .EndChildElements()
                 .Compose(true);
 
-            GuiComposerHelpers.GetTextArea(SingleComposer, "text")
+            SingleComposer.GetTextArea("text")
                 .SetMaxHeight((int)(signConfig.MaxHeight * RuntimeEnv.GUIScale));
 
             if (signConfig.WithScrollbar)
             {
-                GuiComposerHelpers.GetScrollbar(SingleComposer, "scrollbar")
+                SingleComposer.GetScrollbar("scrollbar")
                     .SetHeights(
                         (float)textAreaBounds.fixedHeight,
                         (float)textAreaBounds.fixedHeight
@@ -368,11 +368,11 @@ namespace TerraTag
 
             if (text.Length > 0)
             {
-                GuiComposerHelpers.GetTextArea(SingleComposer, "text")
+                SingleComposer.GetTextArea("text")
                     .SetValue(text, true);
             }
 
-            GuiComposerHelpers.ColorListPickerSetValue(SingleComposer, "linecolor", idx);
+            SingleComposer.ColorListPickerSetValue("linecolor", idx);
         }
 
         private string GetShowTitleOnEnterButtonText()
@@ -385,7 +385,7 @@ namespace TerraTag
             string existingText = "";
             try
             {
-                existingText = GuiComposerHelpers.GetTextArea(SingleComposer, "text").GetText() ?? "";
+                existingText = SingleComposer.GetTextArea("text").GetText() ?? "";
             }
             catch
             {
@@ -396,7 +396,7 @@ namespace TerraTag
 
             try
             {
-                SingleComposer.FocusElement(GuiComposerHelpers.GetTextArea(SingleComposer, "text").TabIndex);
+                SingleComposer.FocusElement(SingleComposer.GetTextArea("text").TabIndex);
             }
             catch
             {
@@ -406,7 +406,7 @@ namespace TerraTag
 
         private void onfontsizechanged(string code, bool selected)
         {
-            GuiElementTextArea textArea = GuiComposerHelpers.GetTextArea(SingleComposer, "text");
+            GuiElementTextArea textArea = SingleComposer.GetTextArea("text");
             string text = textArea.GetText();
 
             textArea.SetFont(textArea.Font.Clone().WithFontSize(FontSize = StringUtil.ToInt(code, 0)));
@@ -426,16 +426,16 @@ namespace TerraTag
         public override void OnGuiOpened()
         {
             base.OnGuiOpened();
-            SingleComposer.FocusElement(GuiComposerHelpers.GetTextArea(SingleComposer, "text").TabIndex);
+            SingleComposer.FocusElement(SingleComposer.GetTextArea("text").TabIndex);
         }
 
         private void OnTextAreaChanged(string value)
         {
-            GuiElementTextArea textArea = GuiComposerHelpers.GetTextArea(SingleComposer, "text");
+            GuiElementTextArea textArea = SingleComposer.GetTextArea("text");
 
             if (signConfig.WithScrollbar)
             {
-                GuiComposerHelpers.GetScrollbar(SingleComposer, "scrollbar")
+                SingleComposer.GetScrollbar("scrollbar")
                     .SetNewTotalHeight((float)textArea.Bounds.fixedHeight);
             }
 
@@ -444,7 +444,7 @@ namespace TerraTag
 
         private void OnNewScrollbarvalue(float value)
         {
-            GuiElementTextArea textArea = GuiComposerHelpers.GetTextArea(SingleComposer, "text");
+            GuiElementTextArea textArea = SingleComposer.GetTextArea("text");
             textArea.Bounds.fixedY = 3.0 + textareaFixedY - value;
             textArea.Bounds.CalcWorldBounds();
         }
@@ -456,7 +456,7 @@ namespace TerraTag
 
         private bool OnButtonSave()
         {
-            string text = GuiComposerHelpers.GetTextArea(SingleComposer, "text").GetText();
+            string text = SingleComposer.GetTextArea("text").GetText();
 
             OnSave?.Invoke(text, (int)FontSize, LineColor, NameVisibility);
             didSave = true;

@@ -303,11 +303,10 @@ internal static class TerraTagHarmony
         Type delegateType = ctor.GetParameters()[4].ParameterType;
         Delegate clickDelegate = CreateToggleLocalLassoClickDelegate(delegateType);
 
-        object instance = ctor.Invoke(new object[]
+        return (GuiElement)ctor.Invoke(new object[]
         {
             capi, text, CairoFont.WhiteDetailText(), CairoFont.WhiteDetailText(), clickDelegate, bounds, EnumButtonStyle.Normal
         });
-        return (GuiElement)instance;
     }
 
     private static GuiElement CreateTextButtonToggleGlobalLasso(ICoreClientAPI capi, string text, ElementBounds bounds)
@@ -333,11 +332,10 @@ internal static class TerraTagHarmony
         Type delegateType = ctor.GetParameters()[4].ParameterType;
         Delegate clickDelegate = CreateToggleGlobalLassoClickDelegate(delegateType);
 
-        object instance = ctor.Invoke(new object[]
+        return (GuiElement)ctor.Invoke(new object[]
         {
             capi, text, CairoFont.WhiteDetailText(), CairoFont.WhiteDetailText(), clickDelegate, bounds, EnumButtonStyle.Normal
         });
-        return (GuiElement)instance;
     }
 
     private static Delegate CreateToggleLocalLassoClickDelegate(Type delegateType)

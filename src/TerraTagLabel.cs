@@ -259,7 +259,7 @@ public sealed class TerraTagLabel
 
     private static LoadedTexture CreateNameTexture(ICoreClientAPI capi, string text, int fontSize)
     {
-        float guiScale = (float)RuntimeEnv.GUIScale;
+        float guiScale = RuntimeEnv.GUIScale;
         if (guiScale <= 0f) guiScale = 1.0f;
 
         fontSize = SanitizeLabelFontSize(fontSize);

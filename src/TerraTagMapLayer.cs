@@ -1681,7 +1681,7 @@ namespace TerraTag
                 label.NameVisibility = msg.HasNameVisibility ? msg.NameVisibility : TerraTagLabel.NameVisibilityMode.ShowEverywhere;
                 label.ShowTitleOnEnter = msg.HasShowTitleOnEnter ? msg.ShowTitleOnEnter : true;
                 label.OutlineThickness = msg.HasOutlineThickness
-                    ? (TerraTagLabel.OutlineThicknessMode)(byte)(msg.OutlineThickness & 0x03)
+                    ? (TerraTagLabel.OutlineThicknessMode)(msg.OutlineThickness & 0x03)
                     : TerraTagLabel.OutlineThicknessMode.Medium;
                 label.IsPath = isPath;
                 label.IsGlobal = false;
@@ -1740,7 +1740,7 @@ namespace TerraTag
                 label.NameVisibility = msg.HasNameVisibility ? msg.NameVisibility : TerraTagLabel.NameVisibilityMode.ShowEverywhere;
                 label.ShowTitleOnEnter = msg.HasShowTitleOnEnter ? msg.ShowTitleOnEnter : true;
                 label.OutlineThickness = msg.HasOutlineThickness
-                    ? (TerraTagLabel.OutlineThicknessMode)(byte)(msg.OutlineThickness & 0x03)
+                    ? (TerraTagLabel.OutlineThicknessMode)(msg.OutlineThickness & 0x03)
                     : TerraTagLabel.OutlineThicknessMode.Medium;
                 label.IsPath = isPath;
 
@@ -1869,7 +1869,7 @@ namespace TerraTag
                     }
                     if (msg.HasOutlineThickness)
                     {
-                        globalLabels[gIdx].OutlineThickness = (TerraTagLabel.OutlineThicknessMode)(byte)(msg.OutlineThickness & 0x03);
+                        globalLabels[gIdx].OutlineThickness = (TerraTagLabel.OutlineThicknessMode)(msg.OutlineThickness & 0x03);
                     }
                     if (msg.HasNameVisibility)
                     {
@@ -1915,7 +1915,7 @@ namespace TerraTag
                     }
                     if (msg.HasOutlineThickness)
                     {
-                        list[i].OutlineThickness = (TerraTagLabel.OutlineThicknessMode)(byte)(msg.OutlineThickness & 0x03);
+                        list[i].OutlineThickness = (TerraTagLabel.OutlineThicknessMode)(msg.OutlineThickness & 0x03);
                     }
                     if (msg.HasNameVisibility)
                     {

@@ -19,7 +19,7 @@ namespace TerraTag
 
             if (__instance.Texture == null || __instance.Texture.Disposed) return false;
 
-            Vec3d worldStart = new Vec3d(__instance.chunkCoord.X * (double)32, 0, __instance.chunkCoord.Y * (double)32);
+            Vec3d worldStart = new Vec3d(__instance.chunkCoord.X * 32.0, 0, __instance.chunkCoord.Y * 32.0);
             Vec2f chPos = new Vec2f();
             map.TranslateWorldPosToViewPos(worldStart, ref chPos);
 
