@@ -441,7 +441,7 @@ namespace TerraTag
             {
                 int i2 = (i + 1) % a.Count;
                 double ax = a[i].X, az = a[i].Z;
-                double bx2 = a[i2].X, bz2 = a[i2].Z;
+                double bx = a[i2].X, bz = a[i2].Z;
 
                 for (int j = 0; j < b.Count; j++)
                 {
@@ -449,7 +449,7 @@ namespace TerraTag
                     double cx = b[j].X, cz = b[j].Z;
                     double dx = b[j2].X, dz = b[j2].Z;
 
-                    if (SegmentsIntersectXZWithCollinearAllowance(ax, az, bx2, bz2, cx, cz, dx, dz, eps, overlapSegments))
+                    if (SegmentsIntersectXZWithCollinearAllowance(ax, az, bx, bz, cx, cz, dx, dz, eps, overlapSegments))
                     {
                         return true;
                     }
@@ -584,9 +584,8 @@ namespace TerraTag
                 double lo = System.Math.Max(aMin, cMin);
                 double hi = System.Math.Min(aMax, cMax);
 
-                double aby2 = (by - ay);
-                double t0 = System.Math.Abs(aby2) <= eps ? 0 : (lo - ay) / aby2;
-                double t1 = System.Math.Abs(aby2) <= eps ? 0 : (hi - ay) / aby2;
+                double t0 = System.Math.Abs(aby) <= eps ? 0 : (lo - ay) / aby;
+                double t1 = System.Math.Abs(aby) <= eps ? 0 : (hi - ay) / aby;
 
                 ex0 = ax + t0 * (bx - ax);
                 ey0 = ay + t0 * (by - ay);
