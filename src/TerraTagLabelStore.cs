@@ -62,7 +62,7 @@ namespace TerraTag
         private const int PrivilegeTrailerMagic = 1414809424;
         private const int MaxPrivilegeTrailerCount = 128;
 
-        // Server→owner→client delta (only valid while OTR is active for the label).
+        // Server→owner→client delta.
         // Layout: [int magic][byte op][payload]. Old clients treat unknown bytes as a truncated map.
         private const int ServerDeltaMagic = 1414808652;
 
@@ -1303,7 +1303,7 @@ namespace TerraTag
         }
 
         /// <summary>
-        /// Server → recipient client delta while OTR is active for that label.
+        /// Server → recipient client delta.
         /// Format: int ServerDeltaMagic, byte op, payload. Old clients fall back to full-map replacement.
         /// </summary>
         public byte[] EncodeLabelUpsertForClient(TerraTagLabel label)
