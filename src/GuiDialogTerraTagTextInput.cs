@@ -39,7 +39,7 @@ namespace TerraTag
         public bool ShowTitleOnEnter = true;
 
         protected bool didSave;
-        protected TextAreaConfig signConfig;
+        protected TextAreaConfig textAreaConfig;
 
         private readonly int[] lineColors;
 
@@ -56,7 +56,7 @@ namespace TerraTag
             string DialogTitle,
             string text,
             ICoreClientAPI capi,
-            TextAreaConfig signConfig,
+            TextAreaConfig textAreaConfig,
             int[] lineColors,
             int startLineColor,
             bool showEditTools = false,
@@ -70,9 +70,9 @@ namespace TerraTag
             bool startShowTitleOnEnter = true,
             Action<bool> onShowTitleOnEnterChanged = null) : base(DialogTitle, capi)
         {
-            if (signConfig == null)
+            if (textAreaConfig == null)
             {
-                signConfig = new TextAreaConfig();
+                textAreaConfig = new TextAreaConfig();
             }
 
             if (lineColors == null || lineColors.Length == 0)
@@ -82,12 +82,12 @@ namespace TerraTag
 
             int lineHeight = 40;
             int minAllowedHeight = lineHeight * 2;
-            if (signConfig.MaxHeight < minAllowedHeight)
+            if (textAreaConfig.MaxHeight < minAllowedHeight)
             {
-                signConfig.MaxHeight = minAllowedHeight;
+                textAreaConfig.MaxHeight = minAllowedHeight;
             }
 
-            this.signConfig = signConfig;
+            this.textAreaConfig = textAreaConfig;
             this.lineColors = lineColors;
 
             this.showEditTools = showEditTools;
@@ -98,7 +98,7 @@ namespace TerraTag
             this.onOutlineThicknessChanged = onOutlineThicknessChanged;
             this.onShowTitleOnEnterChanged = onShowTitleOnEnterChanged;
 
-            FontSize = signConfig.FontSize;
+            FontSize = textAreaConfig.FontSize;
 
             int idx = Array.IndexOf(lineColors, startLineColor);
             if (idx < 0) idx = 0;
@@ -125,7 +125,7 @@ namespace TerraTag
             float fontSize = FontSize;
             if (fontSize <= 0f)
             {
-                fontSize = signConfig.FontSize;
+                fontSize = textAreaConfig.FontSize;
                 if (fontSize <= 0f)
                 {
                     fontSize = 18f;
@@ -135,8 +135,8 @@ namespace TerraTag
             ElementBounds textAreaBounds = ElementBounds.Fixed(
                 0.0,
                 0.0,
-                signConfig.MaxWidth + 4,
-                signConfig.MaxHeight - 2
+                textAreaConfig.MaxWidth + 4,
+                textAreaConfig.MaxHeight - 2
             );
             textareaFixedY = textAreaBounds.fixedY;
 
@@ -159,9 +159,9 @@ namespace TerraTag
                 .WithAlignment(EnumDialogArea.RightFixed)
                 .WithFixedPadding(8.0, 2.0);
 
-            double row1Y = signConfig.MaxHeight - 2.0 + 30.0 + 10.0 + 22.0 + 10.0;
+            double row1Y = textAreaConfig.MaxHeight - 2.0 + 30.0 + 10.0 + 22.0 + 10.0;
             double colorPickerWidth = 180;
-            double colorLeft = (signConfig.MaxWidth + 32f - colorPickerWidth) * 0.5f;
+            double colorLeft = (textAreaConfig.MaxWidth + 32f - colorPickerWidth) * 0.5f;
             ElementBounds lineColorBounds = ElementBounds
                 .Fixed(colorLeft, row1Y + 2.0, 22, 22)
                 .WithAlignment(EnumDialogArea.LeftFixed)
@@ -175,7 +175,7 @@ namespace TerraTag
             bool hasFillToggleButton = showEditTools && onToggleFill != null;
             bool hasCompactEditToolsRow = hasRedrawButton || hasFillToggleButton || hasSwapDottedButton;
 
-            double panelContentWidth = signConfig.MaxWidth + 32.0;
+            double panelContentWidth = textAreaConfig.MaxWidth + 32.0;
             double paddingX = 8.0;
             double editGap = 10.0;
             double compactEditWidth = (panelContentWidth - (paddingX * 2.0) - editGap) * 0.5;
@@ -223,7 +223,7 @@ namespace TerraTag
                 dialogMinHeight = dialogNeededHeight + 1.0;
             }
 
-            ElementBounds dialogBounds = ElementBounds.FixedSize(signConfig.MaxWidth + 32, dialogMinHeight)
+            ElementBounds dialogBounds = ElementBounds.FixedSize(textAreaConfig.MaxWidth + 32, dialogMinHeight)
                 .WithFixedPadding(GuiStyle.ElementToDialogPadding);
 
             ElementBounds bgBounds = ElementStdBounds.AutosizedMainDialog
@@ -232,9 +232,9 @@ namespace TerraTag
 
             CairoFont inputFont = CairoFont.TextInput()
                 .WithFontSize(fontSize)
-                .WithFont(signConfig.FontName);
+                .WithFont(textAreaConfig.FontName);
 
-            if (signConfig.BoldFont)
+            if (textAreaConfig.BoldFont)
             {
                 inputFont.WithWeight(FontWeight.Bold);
             }
@@ -267,7 +267,7 @@ namespace TerraTag
                 .BeginClip(textAreaWithScrollBarArea)
                 .AddTextArea(textAreaBounds, OnTextAreaChanged, inputFont, "text")
                 .EndClip()
-                .AddIf(signConfig.WithScrollbar)
+                .AddIf(textAreaConfig.WithScrollbar)
                 .AddVerticalScrollbar(OnNewScrollbarvalue, scrollbarBounds, "scrollbar")
                 .EndIf()
 
@@ -355,9 +355,9 @@ namespace TerraTag
                 .Compose(true);
 
             SingleComposer.GetTextArea("text")
-                .SetMaxHeight((int)(signConfig.MaxHeight * RuntimeEnv.GUIScale));
+                .SetMaxHeight((int)(textAreaConfig.MaxHeight * RuntimeEnv.GUIScale));
 
-            if (signConfig.WithScrollbar)
+            if (textAreaConfig.WithScrollbar)
             {
                 SingleComposer.GetScrollbar("scrollbar")
                     .SetHeights(
@@ -411,7 +411,7 @@ namespace TerraTag
 
             textArea.SetFont(textArea.Font.Clone().WithFontSize(FontSize = StringUtil.ToInt(code, 0)));
             textArea.Font.WithFontSize(FontSize = StringUtil.ToInt(code, 0));
-            textArea.SetMaxHeight((int)(signConfig.MaxHeight * RuntimeEnv.GUIScale));
+            textArea.SetMaxHeight((int)(textAreaConfig.MaxHeight * RuntimeEnv.GUIScale));
             textArea.SetValue(text, true);
         }
 
@@ -433,7 +433,7 @@ namespace TerraTag
         {
             GuiElementTextArea textArea = SingleComposer.GetTextArea("text");
 
-            if (signConfig.WithScrollbar)
+            if (textAreaConfig.WithScrollbar)
             {
                 SingleComposer.GetScrollbar("scrollbar")
                     .SetNewTotalHeight((float)textArea.Bounds.fixedHeight);

@@ -70,7 +70,7 @@ namespace TerraTag
             if (!clientSideInit) return;
             if (soundAssetScanner == null) return;
 
-            try { soundAssetScanner.ScanAndReportToChat(); }
+            try { soundAssetScanner.Scan(); }
             catch
             {
                 //Player-facing: concise message.

@@ -24,7 +24,7 @@ namespace TerraTag
             this.library = library ?? throw new ArgumentNullException(nameof(library));
         }
 
-        public void ScanAndReportToChat()
+        public void Scan()
         {
             var assetManager = capi.Assets;
             if (assetManager == null)
