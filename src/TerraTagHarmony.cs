@@ -25,8 +25,8 @@ internal static class TerraTagHarmony
     private static Harmony? harmony;
     private static bool patched;
 
-    // Track whether this map instance is the HUD map or the fullscreen map.
-    private static readonly System.Collections.Generic.Dictionary<GuiElementMap, bool> mapElemIsHud = new();
+    // Track whether this map instance is the HUD map or the fullscreen map (weakly: a recomposed dialog drops its old map element).
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<GuiElementMap, object> mapElemIsHud = new();
 
     public static void Init(ICoreClientAPI capi)
     {
@@ -88,7 +88,7 @@ internal static class TerraTagHarmony
             GuiElementMap? freshMapElem = composer.GetElement(MapElemKey) as GuiElementMap;
             if (freshMapElem != null)
             {
-                mapElemIsHud[freshMapElem] = __instance.DialogType == EnumDialogType.HUD;
+                mapElemIsHud.AddOrUpdate(freshMapElem, __instance.DialogType == EnumDialogType.HUD);
             }
 
             // Buttons are not created while the map is shown as a HUD.
@@ -175,9 +175,9 @@ internal static class TerraTagHarmony
     {
         if (mapElem == null) return false;
 
-        if (mapElemIsHud.TryGetValue(mapElem, out bool isHud))
+        if (mapElemIsHud.TryGetValue(mapElem, out object isHud))
         {
-            return isHud;
+            return (bool)isHud;
         }
 
         return false;
@@ -191,7 +191,7 @@ internal static class TerraTagHarmony
             GuiElementMap? mapElem = __result.GetElement(MapElemKey) as GuiElementMap;
             if (mapElem != null)
             {
-                mapElemIsHud[mapElem] = dlgType == EnumDialogType.HUD;
+                mapElemIsHud.AddOrUpdate(mapElem, dlgType == EnumDialogType.HUD);
             }
         }
         catch

@@ -1511,9 +1511,10 @@ namespace TerraTag
                 byte[] data = EncodeWorldData(labelsByOwner, globalLabels);
                 sapi.WorldManager.SaveGame.StoreData(saveKey, data);
             }
-            catch
+            catch (Exception e)
             {
                 // If save fails, do not crash the server.
+                sapi.Logger.Error("[TerraTag] Could not save the tags: {0}", e.Message);
             }
         }
 
@@ -1527,16 +1528,22 @@ namespace TerraTag
             var sapi = api as ICoreServerAPI;
             if (sapi == null) return;
 
+            byte[] data = null;
             try
             {
-                byte[] data = sapi.WorldManager.SaveGame.GetData(saveKey);
+                data = sapi.WorldManager.SaveGame.GetData(saveKey);
                 if (data == null || data.Length == 0) return;
 
                 DecodeWorldDataInto(data, labelsByOwner, globalLabels);
             }
-            catch
+            catch (Exception e)
             {
-                // If load fails, start empty rather than crashing.
+                // If load fails, start empty rather than crashing; keep the unreadable data apart, as the next save overwrites it.
+                labelsByOwner.Clear();
+                globalLabels.Clear();
+                string keptKey = saveKey + "_unreadable";
+                if (data != null) sapi.WorldManager.SaveGame.StoreData(keptKey, data);
+                sapi.Logger.Error("[TerraTag] Could not load the tags, starting without them; their data is kept under '{0}': {1}", keptKey, e.Message);
             }
         }
 
@@ -1608,7 +1615,7 @@ namespace TerraTag
             int version = br.ReadInt32();
             if (version != 1 && version != 2 && version != 3 && version != 4 && version != 5 && version != 6 && version != SaveDataVersion)
             {
-                return;
+                throw new InvalidDataException("Unknown save data version " + version);
             }
 
             labelsByOwner.Clear();

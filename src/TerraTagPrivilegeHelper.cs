@@ -146,16 +146,16 @@ namespace TerraTag
         }
 
         /// <summary>
-        /// Server side: stores the allowlist into world SaveGame.
+        /// Server side: stores the allowlist into world SaveGame. Returns false when it was not stored.
         /// </summary>
-        public static void ServerStoreAllowedGlobalEditPrivilegesToWorldData(ICoreServerAPI sapi, IEnumerable<string> privileges)
+        public static bool ServerStoreAllowedGlobalEditPrivilegesToWorldData(ICoreServerAPI sapi, IEnumerable<string> privileges)
         {
             try
             {
-                if (sapi == null) return;
+                if (sapi == null) return false;
 
                 var saveGame = sapi.WorldManager?.SaveGame;
-                if (saveGame == null) return;
+                if (saveGame == null) return false;
 
                 var normalized = NormalizePrivilegeListForStorage(privileges);
                 if (normalized.Count == 0)
@@ -166,13 +166,16 @@ namespace TerraTag
                 try
                 {
                     saveGame.StoreData(WorldSaveKeyAllowedGlobalEditPrivilegesV1, normalized);
+                    return true;
                 }
                 catch
                 {
+                    return false;
                 }
             }
             catch
             {
+                return false;
             }
         }
 

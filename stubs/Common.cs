@@ -28,6 +28,12 @@ namespace Vintagestory.API.Common
         EnumAppSide Side { get; }
         IModLoader ModLoader { get; }
         IWorldAccessor World { get; }
+        ILogger Logger { get; }
+    }
+
+    public interface ILogger
+    {
+        void Error(string format, params object[] args);
     }
 
     public interface IWorldAccessor

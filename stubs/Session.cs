@@ -353,11 +353,20 @@ namespace Vintagestory.Standin
     public abstract class ApiBase : ICoreAPI, IWorldAccessor
     {
         protected readonly GameSession Session;
-        protected ApiBase(GameSession session) { Session = session; }
+        protected ApiBase(GameSession session) { Session = session; Logger = new SessionLogger(session); }
+        public ILogger Logger { get; }
         public abstract EnumAppSide Side { get; }
         public IModLoader ModLoader { get; set; }
         public IWorldAccessor World => this;
         public virtual IPlayer[] AllOnlinePlayers => Session.AllOnlinePlayers;
+    }
+
+    // The game's log: each error is one printed line.
+    public sealed class SessionLogger : ILogger
+    {
+        private readonly GameSession session;
+        public SessionLogger(GameSession session) { this.session = session; }
+        public void Error(string format, params object[] args) => session.Print("[log] error: " + string.Format(format, args));
     }
 
     // The world's save game: one JSON file in the data folder, read at server start and written on save.

@@ -1,6 +1,9 @@
+using System.Runtime.CompilerServices;
 using System.Text;
 using HarmonyLib;
 using OpenTK.Graphics.OpenGL;
+using Vintagestory.API.Client;
+using Vintagestory.GameContent;
 using Xunit;
 
 namespace TerraTag.Tests
@@ -58,6 +61,29 @@ namespace TerraTag.Tests
             host.Run("close");
             Assert.False(TerraTagLassoState.Active);
             Assert.Empty(TerraTagMapLayer.ClientInstance.ViewPoints);
+        }
+
+        // The game recomposes the map dialog when it switches between HUD and full map: the dropped map element must be freed.
+        [Fact]
+        public void Job02_MapElementDroppedByRecomposingIsFreed()
+        {
+            using var host = new GameHost();
+            host.Run("map");
+            WeakReference dropped = Recompose(host.MapDialog);
+            host.Run("close");
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(dropped.IsAlive);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference Recompose(GuiDialogWorldMap dialog)
+        {
+            var element = new WeakReference(dialog.SingleComposer.GetElement("mapElem"));
+            dialog.ComposeDialog(EnumDialogType.Dialog);
+            return element;
         }
 
         [Fact]

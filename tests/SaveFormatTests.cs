@@ -36,6 +36,26 @@ namespace TerraTag.Tests
             }
         }
 
+        // A cut-off save, and one of a newer format: the tags start empty, the error is logged and the data is kept apart from the next save.
+        [Fact]
+        public void UnreadableWorldDataIsLoggedAndKeptApart()
+        {
+            byte[] newer = WorldData(7);
+            newer[0] = 8;
+            foreach (byte[] data in new[] { WorldData(7)[..^10], newer })
+            {
+                string folder = GameHost.NewDataFolder();
+                GameHost.WriteFile(folder, "savegame.json", JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, byte[]> { ["terratag:labels_v1"] = data }));
+                using var host = new GameHost(folder);
+
+                Assert.Contains("[log] error: [TerraTag] Could not load the tags, starting without them; their data is kept under 'terratag:labels_v1_unreadable'", host.NewOutput());
+                Assert.Empty(host.Labels);
+                host.Run("save");
+                var saved = JsonSerializer.Deserialize<Dictionary<string, byte[]>>(File.ReadAllText(Path.Combine(folder, "savegame.json")));
+                Assert.Equal(data, saved["terratag:labels_v1_unreadable"]);
+            }
+        }
+
         private static byte[] WorldData(int version)
         {
             using var stream = new MemoryStream();

@@ -64,9 +64,9 @@ namespace TerraTag
             return fileConfig;
         }
 
-        private void TryStoreConfig(TerraTagPrivilegesConfig config)
+        private bool TryStoreConfig(TerraTagPrivilegesConfig config)
         {
-            if (sapi == null) return;
+            if (sapi == null) return false;
 
             try
             {
@@ -77,15 +77,17 @@ namespace TerraTag
                 }
 
                 config.GlobalEditPrivileges = normalized;
-                TerraTagPrivilegeHelper.ServerStoreAllowedGlobalEditPrivilegesToWorldData(sapi, normalized);
+                if (!TerraTagPrivilegeHelper.ServerStoreAllowedGlobalEditPrivilegesToWorldData(sapi, normalized)) return false;
 
                 // Do not keep in-process overrides as source-of-truth.
                 config.GlobalEditPrivileges = NormalizePrivilegeList(TerraTagPrivilegeHelper.ServerLoadAllowedGlobalEditPrivilegesFromWorldData(sapi, storeDefaultsIfMissing: false));
                 ApplyConfigToPrivilegeHelper(config);
+                return true;
             }
             catch
             {
                 // Keep current in-memory configuration if persistence fails.
+                return false;
             }
         }
 
@@ -211,9 +213,10 @@ namespace TerraTag
             config.GlobalEditPrivileges = NormalizePrivilegeList(config.GlobalEditPrivileges);
 
             ApplyConfigToPrivilegeHelper(config);
-            TryStoreConfig(config);
+            bool stored = TryStoreConfig(config);
             TryLiveResyncToAllPlayers();
 
+            if (!stored) return TextCommandResult.Error($"Added '{priv}' for now, but the list could not be saved to the world and is lost on restart. Current list: {FormatPrivilegeList(config.GlobalEditPrivileges)}");
             return TextCommandResult.Success(
                 $"Added '{priv}'. Current list: {FormatPrivilegeList(config.GlobalEditPrivileges)}"
             );
@@ -244,9 +247,10 @@ namespace TerraTag
             config.GlobalEditPrivileges = NormalizePrivilegeList(config.GlobalEditPrivileges);
 
             ApplyConfigToPrivilegeHelper(config);
-            TryStoreConfig(config);
+            bool stored = TryStoreConfig(config);
             TryLiveResyncToAllPlayers();
 
+            if (!stored) return TextCommandResult.Error($"Removed '{priv}' for now, but the list could not be saved to the world and is lost on restart. Current list: {FormatPrivilegeList(config.GlobalEditPrivileges)}");
             return TextCommandResult.Success(
                 $"Removed '{priv}'. Current list: {FormatPrivilegeList(config.GlobalEditPrivileges)}"
             );
@@ -272,9 +276,10 @@ namespace TerraTag
             config.GlobalEditPrivileges = NormalizePrivilegeList(TerraTagPrivilegeHelper.GetDefaultAllowedGlobalEditPrivileges());
 
             ApplyConfigToPrivilegeHelper(config);
-            TryStoreConfig(config);
+            bool stored = TryStoreConfig(config);
             TryLiveResyncToAllPlayers();
 
+            if (!stored) return TextCommandResult.Error($"Reset to defaults for now, but the list could not be saved to the world and is lost on restart. Current list: {FormatPrivilegeList(config.GlobalEditPrivileges)}");
             return TextCommandResult.Success(
                 $"Reset to defaults. Current list: {FormatPrivilegeList(config.GlobalEditPrivileges)}"
             );
