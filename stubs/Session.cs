@@ -350,23 +350,18 @@ namespace Vintagestory.Standin
         public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem => (T)systems.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     }
 
-    public abstract class ApiBase : ICoreAPI, IWorldAccessor
+    public abstract class ApiBase : ICoreAPI, IWorldAccessor, ILogger
     {
         protected readonly GameSession Session;
-        protected ApiBase(GameSession session) { Session = session; Logger = new SessionLogger(session); }
-        public ILogger Logger { get; }
+        protected ApiBase(GameSession session) { Session = session; }
         public abstract EnumAppSide Side { get; }
         public IModLoader ModLoader { get; set; }
         public IWorldAccessor World => this;
         public virtual IPlayer[] AllOnlinePlayers => Session.AllOnlinePlayers;
-    }
 
-    // The game's log: each error is one printed line.
-    public sealed class SessionLogger : ILogger
-    {
-        private readonly GameSession session;
-        public SessionLogger(GameSession session) { this.session = session; }
-        public void Error(string format, params object[] args) => session.Print("[log] error: " + string.Format(format, args));
+        // The game's log: each error is one printed line.
+        public ILogger Logger => this;
+        public void Error(string format, params object[] args) => Session.Print("[log] error: " + string.Format(format, args));
     }
 
     // The world's save game: one JSON file in the data folder, read at server start and written on save.
